@@ -1,0 +1,438 @@
+using System.Collections.Frozen;
+using System.Collections.Immutable;
+using System.Data.Common;
+using System.DirectoryServices;
+using System.DirectoryServices.AccountManagement;
+using System.Runtime.Versioning;
+using System.Security.Cryptography;
+using Autofac;
+using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.Database.SqlServer;
+using Oblatix.ManicTime.Server.IO;
+using Oblatix.ManicTime.Server.Logging;
+using Oblatix.ManicTime.Server.UiHandlers.App.Public.Login.ActiveDirectory;
+using Oblatix.ManicTime.Shared.Clients;
+using Oblatix.ManicTime.Shared.Users;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Http.HttpResults;
+using Microsoft.AspNetCore.WebUtilities;
+using Microsoft.Data.SqlClient;
+using Microsoft.Extensions.Primitives;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    /// <summary>
+    /// Runs the forget-password update first, then reads the user back on a second, newly opened
+    /// connection so the result shows the change.
+    /// </summary>
+    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.PasswordReset.ForgetPasswordWindowsSecurity,
+            connection);
+        command.Parameters.AddWithValue("@UserId", manicTimeUser.UserId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+
+        return (await SqlCommandHelper.ReadAsync(
+            (await DatabaseExtensions.CreateOpenDatabaseConnectionAsync()),
+            CommandStringHelper.Users.SelectUserById,
+            [("@UserId", manicTimeUser.UserId)],
+            x => x.ReadUser()))!;
+    }
+
+    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+    {
+        // Resets the user's secret and records the reset history before the user is read back.
+        await ResetManicTimeUserSecretAndRecordResetHistory(manicTimeUser);
+
+        return (await SqlCommandHelper.ReadAsync(
+            ConnectionStringHelper.ConnectionString,
+            CommandStringHelper.Users.SelectUserById,
+            [("@UserId", manicTimeUser.UserId)],
+            x => x.ReadUser()))!;
+    }
+
+    /// <summary>
+    /// Does a normal reset, then also runs the Windows-security reset statement, and returns the
+    /// refreshed user.
+    /// </summary>
+    public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
+    {
+        await ResetManicTimeUserSecretAndRecordResetHistory(manicTimeUser);
+
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.PasswordReset.ResetPasswordWindowsSecurity, connection);
+        command.Parameters.AddWithValue("@UserId", manicTimeUser.UserId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+
+        return (await SqlCommandHelper.ReadAsync(
+            (await DatabaseExtensions.CreateOpenDatabaseConnectionAsync()),
+            CommandStringHelper.Users.SelectUserById,
+            [("@UserId", manicTimeUser.UserId)],
+            x => x.ReadUser()))!;
+    }
+
+    public async Task ChangeUserEmailAsync(int userId, string? email, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            $"update {SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users).Name}\n" +
+            $"set {SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users).ColumnRef("Email").Name}\n" +
+            $"  = @{SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+                .ColumnRef("Email").ParameterName}\n" +
+            $"where {SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+                .ColumnRef("UserId").Name}\n" +
+            $"  = @{SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+                .ColumnRef("UserId").ParameterName}\n", connection);
+        // A null e-mail is stored as DBNull, which clears the column.
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("Email").ParameterName, email as object ?? DBNull.Value);
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("UserId").ParameterName, userId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
+    {
+        await SqlCommandHelper.ExecuteNonQueryAsync(
+            CommandStringHelper.ConnectionString,
+            CommandStringHelper.PasswordReset.RemoveAllExpiredPasswordResets,
+            []
+        );
+    }
+
+    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.Users.SetMailErrorById, connection);
+        command.Parameters.AddWithValue("@UserId", userId);
+        // A null error text is stored as DBNull, which clears the stored mail error.
+        command.Parameters.AddWithValue("@ErrorText", mailError as object ?? DBNull.Value);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    [SupportedOSPlatform("windows")]
+    private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.Users.UpdateUserByUserId, connection);
+
+        // Check if DisplayName is overridden.
+        bool displayNameOverride = false;
+        using (var selectCommand = new SqlCommand(
+                   CommandStringHelper.Users.SelectUserById, connection))
+        {
+            selectCommand.Parameters.AddWithValue("@UserId", user.UserId);
+            using var reader = await selectCommand.ExecuteReaderAsync(cancellationToken);
+            // DisplayNameOverride stays false when no row is found.
+            if (await reader.ReadAsync(cancellationToken)) displayNameOverride = reader.Read<bool>("DisplayNameOverride");
+        }
+
+        var settings = await AttributeHelper.Settings;
+        if (!settings.TryGetValue(AttributeHelper.AttributeNameActiveDirectoryDomain, out var domain))
+            throw new InvalidOperationException(
+                $"Attribute Not Set {AttributeHelper.AttributeNameActiveDirectoryDomain}");
+        using var principalContext = new PrincipalContext(ContextType.Domain, domain);
+        // A user the directory does not find causes a NullReferenceException on the next line.
+        var u = UserPrincipal.FindByIdentity(principalContext, user.Username);
+
+        // LastLogon and AccountLockoutTime are shifted by the server's current UTC offset before
+        // storing. For example, at UTC+2, 7200 seconds are subtracted.
+        var dateLogonEnded = u!.LastLogon.HasValue
+            ? u.LastLogon.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
+            : (DateTime?)null;
+        var negativeDateLogonEnded = u.AccountLockoutTime.HasValue
+            ? u.AccountLockoutTime.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
+            : (DateTime?)null;
+        // A last logon counts only when it is later than any lockout time. The same test decides
+        // the DateLastSeen value below.
+        if (dateLogonEnded.HasValue &&
+            (!negativeDateLogonEnded.HasValue || dateLogonEnded > negativeDateLogonEnded))
+            Logger.LogInformation(LoggingMessages.Debug.UserLoggedOn(command, [], user));
+
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("Username").ParameterName, user.Username);
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("GroupText").ParameterName,
+            StringHelper.GetWindowsUsernameAndGroups(user.Username) as object ?? DBNull.Value);
+        // When the display name has been overridden, DBNull is passed instead of the directory
+        // name.
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef(nameof(user.DisplayName)).ParameterName,
+            displayNameOverride
+                ? DBNull.Value
+                : u.DisplayName as object ?? DBNull.Value);
+        // The e-mail parameter is always sent as DBNull here.
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("Email").ParameterName, DBNull.Value);
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("DateLastSeen").ParameterName,
+            dateLogonEnded.HasValue && (!negativeDateLogonEnded.HasValue ||
+                                         dateLogonEnded > negativeDateLogonEnded)
+                ? dateLogonEnded
+                : DBNull.Value);
+        // The account expiry gets the same offset shift and becomes EndOfContract. With no expiry,
+        // DBNull is sent.
+        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
+            .ColumnRef("EndOfContract").ParameterName,
+            u.AccountExpirationDate.HasValue
+                ? u.AccountExpirationDate.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
+                : DBNull.Value);
+        command.Parameters.AddWithValue("@UserId", user.UserId);
+
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    /// <summary>
+    /// Work-time settings and timelines are deleted on their own connections first. Only after that
+    /// is the user marked deleted.
+    /// </summary>
+    private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken);
+        await DeleteUserTimelinesAsync(user.UserId, cancellationToken);
+
+        await using var command = new SqlCommand(
+            CommandStringHelper.Users.SetDeletedByUserId, connection);
+        command.Parameters.AddWithValue("@UserId", user.UserId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private async Task DeleteCustomWorkTimeSettingsAsync(int userId, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.CustomWorkWeeks.DeleteWorkTimeSettingsByUserId, connection);
+        command.Parameters.AddWithValue("@UserId", userId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.Timelines.DeleteByUserId, connection);
+        command.Parameters.AddWithValue("@UserId", userId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+    }
+
+    public IUserSource CreateUserSource(string username, string? displayName = null, string? password = null,
+        string? token = null, string? cookieSecret = null, string? lockSecret = null,
+        string? passwordResetSecret = null) => new ManicTimeUser
+        (username, displayName, password, token, cookieSecret, lockSecret, passwordResetSecret);
+
+    /// <summary>
+    /// Deactivation sets the user's password to null, then returns the user as reread from the
+    /// database.
+    /// </summary>
+    public async Task<ServerUser> DeactivateAsync(ServerUser serverUser, CancellationToken cancellationToken)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.PasswordReset.SetPasswordNullByUserId, connection);
+        command.Parameters.AddWithValue("@UserId", serverUser.UserId);
+        await command.ExecuteNonQueryAsync(cancellationToken);
+
+        return (await SqlCommandHelper.ReadAsync(
+            CommandStringHelper.ConnectionString,
+            CommandStringHelper.Users.SelectUserById,
+            [("@UserId", serverUser.UserId)],
+            x => x.ReadUser()))!;
+    }
+
+    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
+    {
+        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
+        await using var command = new SqlCommand(
+            CommandStringHelper.Users.CountUnsetCookieSecrets, connection);
+        // The scalar is cast straight to int, so the query must return a non-null integer.
+        var unsetUserCount = (int)(await command.ExecuteScalarAsync(cancellationToken))!;
+
+        // An unlimited licence always passes. Otherwise the count must stay strictly below the
+        // default limit. For example, with a limit of 10, a count of 9 passes and 10 fails.
+        return AttributeHelper.UserNameBasedLicenseLimit.NotLimited ||
+               unsetUserCount < AttributeHelper.UserNameBasedLicenseLimit.Default;
+    }
+
+    public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(
+        IEnumerable<ServerUser> users,
+        int currentUserId,
+        CancellationToken cancellationToken = default)
+    {
+        var operationsByUser = new Dictionary<int, HashSet<ServerUserOperation>>();
+
+        // Creates a user's set on first use, so users with no allowed operations get no key in the
+        // result.
+        HashSet<ServerUserOperation> GetOrAddOperations(int userId)
+        {
+            if (!operationsByUser.TryGetValue(userId, out var userOperations))
+            {
+                userOperations = new HashSet<ServerUserOperation>();
+                operationsByUser.Add(userId, userOperations);
+            }
+
+            return userOperations;
+        }
+
+        // With no users, the result is empty and no query or directory lookup runs.
+        if (users.Any())
+        {
+            var exclusiveOperations = await SqlCommandHelper.ReadAllAsync(
+                    CommandStringHelper.ConnectionString,
+                    CommandStringHelper.Users.SelectExclusiveOperationsTextOpt,
+                    [],
+                    reader => reader.Read("Text"))!;
+            // A null list means no exclusive-operations restriction applies.
+            var existingOperations = exclusiveOperations?.ToHashSet();
+
+            // Deleted users are left out and the rest are grouped by username. Where several users
+            // share a username, only the first one (x[0]) gets report-usage rights from the
+            // directory group, while the database pass works by UserId.
+            var usersBy = users.Where(x => !x.Deleted).GroupBy(x => x.Username)
+                .ToFrozenDictionary(x => x.Key, x => x.ToArray());
+            var settings = await AttributeHelper.Settings;
+            // The domain is needed only when a Windows user is present, so a missing domain
+            // setting throws only in that case.
+            if (usersBy.Values.Any(x => x[0].UserType == "Windows"))
+            {
+                if (!settings.TryGetValue(AttributeHelper.AttributeNameActiveDirectoryDomain, out var domain))
+                    throw new InvalidOperationException(
+                        $"Attribute Not Set {AttributeHelper.AttributeNameActiveDirectoryDomain}");
+                using var principalContext = new PrincipalContext(ContextType.Domain, domain);
+                var groupProgramReport = GroupPrincipal.FindByIdentity(principalContext,
+                    ActiveDirectoryLoginHandler.GroupProgramReport);
+                if (groupProgramReport is not null)
+                {
+                    var membersGroupProgramReport = new List<UserPrincipal>();
+                    // GetMembers(true) expands nested groups, so users who are in the report group
+                    // only through another group still get ReportUsage.
+                    var findRecursiveMembers = groupProgramReport.GetMembers(true);
+                    foreach (var member in findRecursiveMembers)
+                        if (member is UserPrincipal principal)
+                            membersGroupProgramReport.Add(principal);
+                    foreach (var principal in membersGroupProgramReport)
+                    {
+                        // Members without a SID can't be matched to a stored user, so they are
+                        // skipped.
+                        if (principal.Sid is null) continue;
+
+                        var sid = principal.Sid.ToString();
+                        var user = usersBy.Values
+                            .Select(x => x[0])
+                            .FirstOrDefault(x => x.UserType == "Windows" &&
+                                                 string.Equals(x.Username, sid, StringComparison.OrdinalIgnoreCase));
+                        // ReportUsage from group membership is added on its own, whatever the
+                        // exclusive-operations list says.
+                        if (user is not null) GetOrAddOperations(user.UserId).Add(ServerUserOperation.ReportUsage);
+                    }
+                }
+            }
+
+            var i = 0;
+            // Looks up operations 1000 usernames at a time, so the generated where-list and its
+            // parameter set never exceed 1000 entries per query. For example, 2500 distinct
+            // usernames take three queries, with i = 0, 1000 and 2000.
+            while (i < usersBy.Count)
+            {
+                var usernames = usersBy.Keys.Skip(i).Take(1000);
+                var whereText = CommandStringHelper.Users.OperationsByUsernamesWhereText(usernames);
+                var operations = await SqlCommandHelper.ReadAllAsync(
+                    CommandStringHelper.ConnectionString,
+                    CommandStringHelper.Users.OperationsByUsernames(whereText),
+                    CommandStringHelper.Users.OperationsByUsernamesParameters(usernames),
+                    reader => (UserId: reader.Read<int>("UserId"), Operation: reader.Read("Text")!)
+                );
+                // An operation counts only if the exclusive-operations list is absent, the list
+                // contains it, or the row belongs to the current user. Text that does not parse as
+                // a ServerUserOperation, ignoring case, is dropped.
+                foreach (var (userId, operation) in operations!)
+                    if ((existingOperations is null || existingOperations.Contains(operation) ||
+                         userId == currentUserId) &&
+                        Enum.TryParse<ServerUserOperation>(operation, true, out var allowedOperation))
+                        GetOrAddOperations(userId).Add(allowedOperation);
+                i += 1000;
+            }
+        }
+
+        // Copies each set into the read-only dictionary type without cloning it.
+        var result = new Dictionary<int, IReadOnlySet<ServerUserOperation>>();
+        foreach (var (userId, userOperations) in operationsByUser)
+            result.Add(userId, userOperations);
+        return result;
+    }
+
+    public async Task<bool> CheckAllowedOperationsAsync(
+        ServerUser user,
+        int currentUserId,
+        ServerUserOperation serverUserOperation,
+        CancellationToken cancellationToken = default)
+    {
+        // A deleted user is never allowed any operation, and false is returned.
+        var usersBy = user.Deleted ? null : user;
+        if (usersBy is not null)
+        {
+            // Only ReportUsage for a Windows user is checked against the directory group.
+            // Membership grants the operation at once, before any database check runs.
+            if (usersBy.UserType == "Windows" && serverUserOperation == ServerUserOperation.ReportUsage)
+            {
+                var settings = await AttributeHelper.Settings;
+                if (!settings.TryGetValue(AttributeHelper.AttributeNameActiveDirectoryDomain, out var domain))
+                    throw new InvalidOperationException(
+                        $"Attribute Not Set {AttributeHelper.AttributeNameActiveDirectoryDomain}");
+                using var principalContext = new PrincipalContext(ContextType.Domain, domain);
+                // The stored Username is looked up as a SID. A user the directory does not find
+                // falls through to the database check.
+                var principal = UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, usersBy.Username);
+                if (principal != null)
+                {
+                    var groupProgramReport = GroupPrincipal.FindByIdentity(principalContext,
+                        ActiveDirectoryLoginHandler.GroupProgramReport);
+                    if (groupProgramReport is not null)
+                    {
+                        var membersGroupProgramReport = new List<UserPrincipal>();
+                        var findRecursiveMembers = groupProgramReport.GetMembers(true);
+                        foreach (var member in findRecursiveMembers)
+                            if (member is UserPrincipal principalMember)
+                                membersGroupProgramReport.Add(principalMember);
+                        var sid = principal.Sid.ToString();
+                        var userAsMember = membersGroupProgramReport
+                            .FirstOrDefault(principal =>
+                                principal.Sid is not null && principal.Sid.ToString().Equals(sid));
+                        if (userAsMember is not null) return true;
+                    }
+                }
+            }
+
+            var exclusiveOperations = await SqlCommandHelper.ReadAllAsync(
+                    CommandStringHelper.ConnectionString,
+                    CommandStringHelper.Users.SelectExclusiveOperationsTextOpt,
+                    [],
+                    reader => reader.Read("Text"))!;
+            var existingOperations = exclusiveOperations?.ToHashSet();
+
+            var operations = await SqlCommandHelper.ReadAllAsync(
+                CommandStringHelper.ConnectionString,
+                CommandStringHelper.Users.OperationsByUsernames("Username = @Username"),
+                [("@Username", usersBy.Username)],
+                reader => (UserId: reader.Read<int>("UserId"), Operation: reader.Read("Text")!)
+            );
+            // Uses the same rule as GetAllowedOperationsAsync: the exclusive list is absent,
+            // contains the operation, or the row is the current user's. The operation name is
+            // compared ignoring case.
+            foreach (var (userId, operation) in operations!)
+                if ((existingOperations is null || existingOperations.Contains(operation) ||
+                     userId == currentUserId) &&
+                    string.Equals(operation, serverUserOperation.ToString(), StringComparison.OrdinalIgnoreCase))
+                    return true;
+        }
+
+        return false;
+    }
+}

@@ -1,0 +1,81 @@
+using Oblatix.ManicTime.Server.Settings;
+using Oblatix.ManicTime.Shared;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.Helpers;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.Profiling;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Users;
+
+public partial class UserService : IUserService
+{
+    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
+    {
+        using var profile = Profiler.Task("UserService.Delete");
+
+        ServerUser[] users =
+            await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds([userId]), cancellationToken)
+                               .ConfigureAwait(false);
+
+        // SingleOrDefault throws if the query returns more than one user for the id.
+        var user = users.SingleOrDefault();
+        // A missing or already deleted user is a no-op, so repeating the call is harmless.
+        if (user == null || user.Deleted)
+            return;
+
+        // The deleted flag is saved before references are removed, and the returned copy replaces
+        // the loaded one.
+        user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
+
+        await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task DeleteUserCustomWorkTimeAsync(int userId, CancellationToken cancellationToken)
+    {
+        IGlobalAppSettingsSnapshot snapshot = _globalAppSettings.GetSnapshot(null, verifyShared: false);
+        IGlobalAppSettingsUpdater updater;
+        // Tenant-scoped settings are used only when OpenIdConnect and multitenancy are both on;
+        // every other combination edits the global scope.
+        if (snapshot.AuthenticationType() != "OpenIdConnect" || !snapshot.MultitenancyEnabled())
+        {
+            updater = await _globalAppSettings.GetUpdaterForGlobalScopeAsync(CancellationToken.None);
+        }
+        else
+        {
+            updater = await _globalAppSettings.GetUpdaterAsync(CancellationToken.None);
+        }
+
+        using (updater)
+        {
+            List<CustomWorkTimeSettings> customWorkTimeList = updater.GetWorkTimeCustomWorkTime();
+            {
+                // ToArray takes a copy first, so the items can be removed from the list that the
+                // filter reads.
+                CustomWorkTimeSettings[] userCustomWorkTime =
+                    customWorkTimeList.Where(item => item.UserId == userId).ToArray();
+
+                // Commits only when this user has entries, so nothing is written otherwise.
+                if (userCustomWorkTime.Any())
+                {
+                    customWorkTimeList.RemoveRange(userCustomWorkTime);
+                    updater.SetWorkTimeCustomWorkTime(customWorkTimeList);
+                    await updater.CommitAsync(cancellationToken).ConfigureAwait(false);
+                }
+            }
+        }
+    }
+
+    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
+    {
+        IEnumerable<Timeline> timelines = (await _timelineService.GetTimelinesAsync(cancellationToken)
+                                                                 .ConfigureAwait(false)).Where(x => x.OwnerUserId == userId);
+        // Only timelines owned by this user are deleted; shared ones stay.
+        foreach (Timeline timeline in timelines)
+        {
+            await _timelineService.DeleteTimelineAsync(timeline.TimelineKey, "DeleteUser", cancellationToken: cancellationToken)
+                                  .ConfigureAwait(false);
+        }
+    }
+}
