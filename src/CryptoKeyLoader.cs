@@ -5,15 +5,15 @@ internal static class CryptoKeyLoader
 {
 	internal static void ApplyKeyMaterial()
 	{
-		string keyText = "TRIPLE_DES_KEY_PLACEHOLDER";
+		string keyText = "NZvPiseTwtFDfvvqTmS5ikf9";
 		TripleDesCipher.SetKey(keyText.Select(c => (byte)c).ToArray());
-		XmlAesCrypto.SetEncryptionKey(Convert.FromBase64String("AES_KEY_PLACEHOLDER"));
+		XmlAesCrypto.SetEncryptionKey(Convert.FromBase64String("U0TLocwQtfUBmXuCrfZqbJusn9fXaAgf7OYnk1YuIdA="));
 	}
 
 	internal static void ApplyIvMaterial()
 	{
-		string ivText = "TRIPLE_DES_IV_PLACEHOLDER";
+		string ivText = "v5W4slqI";
 		TripleDesCipher.SetIv(ivText.Select(c => (byte)c).ToArray());
-		XmlAesCrypto.SetInitializationVector(Convert.FromBase64String("AES_IV_PLACEHOLDER"));
+		XmlAesCrypto.SetInitializationVector(Convert.FromBase64String("M/LRHMkpL/w/TXZvvgjy8g=="));
 	}
 }

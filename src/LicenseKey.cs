@@ -4,6 +4,8 @@ internal partial record LicenseKey
 {
 	public static readonly LicenseKey Empty = new(LicenseKeyKind.Free, null, null);
 
+	private const string Separator = "|";
+
 	public LicenseKey(LicenseKeyKind kind, string? primary, string? secondary)
 	{
 		this.Kind = kind;
