@@ -1,13 +1,6 @@
 using Autofac;
-using Oblatix.ManicTime.Server.Logging;
-using Oblatix.ManicTime.Server.Reporting.Activities;
-using Oblatix.ManicTime.Server.Reporting.Services;
-using Oblatix.ManicTime.Server.Server;
-using Oblatix.ManicTime.Server.Storage;
-using Oblatix.ManicTime.Server.Storage.Repositories;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Helpers;
-using Oblatix.ManicTime.Shared.Services;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.DataProtection.KeyManagement;
 using Microsoft.AspNetCore.DataProtection.Repositories;

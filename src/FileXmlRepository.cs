@@ -35,7 +35,7 @@ internal class FileXmlRepository : IXmlRepository
 
 		// Files that fail to read come back as null and are dropped, so one bad file does not stop
 		// the others from loading.
-		return di.EnumerateFileSystemInfos("*.xml", SearchOption.TopDirectoryOnly)
+		return di.EnumerateFileSystemInfos("*.dat", SearchOption.TopDirectoryOnly)
 			.Select(ReadKeyElement)
 			.Where(x => x != null)
 			.Cast<XElement>()

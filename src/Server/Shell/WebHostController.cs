@@ -104,13 +104,14 @@ namespace Server.Shell
 			EnsureDirectoryExists(snapshot.LogsDir());
 			try
 			{
-				Console.WriteLine("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
+				ConsoleWriter.Info("ManicTime Server " + SystemInfo.Current.ApplicationVersionString + " started.");
                 StorageConfigurationStartupService.DefaultProviderName = "SQLite";
 				ScreenshotStorageConfigurationService.DefaultProviderName = "LocalDisk";
 			    _serviceProvider = AutofacConfiguratorFactory.Create(_appSettings, startupArguments).Configure();
+				_startupServiceController = _serviceProvider.GetRequiredService<StartupServiceController>();
 				_webHost = _serviceProvider.GetRequiredService<IWebHost>();
 				_webHost.Initialize<TStartup>(additionalControllerAssemblies, _fileLoggerWriter);
-				return start && _webHost.Start() ? _webHost.Url : null;
+				return start ? Start(CancellationToken.None) : null;
 			}
 			finally
 			{
@@ -122,6 +123,15 @@ namespace Server.Shell
 			        ApplicationLog.WriteInfo("Minimum activity date: {0}", minActivityDate.Value.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture));
 			    }
 			}
+		}
+
+		/// <summary>
+		/// Starts the startup services and then the web host; gives the URL, or null when the host did not start.
+		/// </summary>
+		public string Start(CancellationToken cancellationToken)
+		{
+			_startupServiceController.StartAllServicesAsync(cancellationToken).Wait(cancellationToken);
+			return _webHost.Start() ? _webHost.Url : null;
 		}
 
 		public void Shutdown()

@@ -1,0 +1,56 @@
+using System;
+using Autofac;
+using Autofac.Extensions.DependencyInjection;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
+using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Web;
+using Oblatix.ManicTime.Shared.AppSettings;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.StartupServices;
+
+namespace Oblatix.ManicTime.Server
+{
+	/// <summary>
+	/// Builds the server's container from its settings and start arguments.
+	/// </summary>
+	public class AutofacConfiguratorFactory
+	{
+		private readonly GlobalAppSettings _appSettings;
+		private readonly ServerStartupArguments _startupArguments;
+
+		private AutofacConfiguratorFactory(GlobalAppSettings appSettings, ServerStartupArguments startupArguments)
+		{
+			_appSettings = appSettings;
+			_startupArguments = startupArguments;
+		}
+
+		public static AutofacConfiguratorFactory Create(GlobalAppSettings appSettings, ServerStartupArguments startupArguments) => new(appSettings, startupArguments);
+
+		public IServiceProvider Configure()
+		{
+			var services = new ServiceCollection();
+			services.AddLogging(logging => logging.AddConsole());
+			var builder = new ContainerBuilder();
+			builder.Populate(services);
+			builder.RegisterInstance(_appSettings);
+			builder.RegisterInstance(_startupArguments);
+			builder.Register(_ => _appSettings.GetSnapshot()).As<IGlobalAppSettingsSnapshot>();
+			builder.RegisterInstance(TimeProvider.System);
+			builder.RegisterType<HttpContextAccessor>().As<IHttpContextAccessor>().SingleInstance();
+			builder.RegisterType<HttpContextAuthorizationTokenAccessor>().As<IAuthorizationTokenAccessor>();
+			builder.RegisterType<AspNetCoreWebHost>().As<IWebHost>().SingleInstance();
+			builder.RegisterType<StartupServiceController>().SingleInstance();
+			builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
+			builder.RegisterType<DocumentDatabase>().SingleInstance();
+			builder.RegisterType<FileXmlRepository>().SingleInstance();
+			builder.RegisterActiveDirectory();
+			IContainer container = null!;
+			builder.Register(_ => container).As<IContainer>().ExternallyOwned();
+			container = builder.Build();
+			return new AutofacServiceProvider(container);
+		}
+	}
+}

@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Immutable;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Oblatix.ManicTime.Shared.AppSettings
+{
+	/// <summary>
+	/// The server's settings, kept in one JSON file. A snapshot reads the values as they were when it
+	/// was taken; an updater changes a copy and commits it to the file, and subscribers hear each commit.
+	/// </summary>
+	public class GlobalAppSettings
+	{
+		private readonly string _path;
+		private readonly SemaphoreSlim _updateLock = new(1, 1);
+		private JObject _values;
+		private ImmutableList<Action<IGlobalAppSettingsSnapshot>> _subscribers = ImmutableList<Action<IGlobalAppSettingsSnapshot>>.Empty;
+
+		public GlobalAppSettings(string path)
+		{
+			_path = Path.GetFullPath(path);
+			_values = File.Exists(_path) ? JObject.Parse(File.ReadAllText(_path)) : new JObject();
+		}
+
+		public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(_values);
+
+		public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope() => GetSnapshot();
+
+		public async Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync()
+		{
+			await _updateLock.WaitAsync().ConfigureAwait(false);
+			return new Updater(this, (JObject)_values.DeepClone());
+		}
+
+		public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onCommitted)
+		{
+			ImmutableInterlocked.Update(ref _subscribers, a => a.Add(onCommitted));
+			return System.Reactive.Disposables.Disposable.Create(() => ImmutableInterlocked.Update(ref _subscribers, a => a.Remove(onCommitted)));
+		}
+
+		private void Commit(JObject values)
+		{
+			Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+			File.WriteAllText(_path, values.ToString(Formatting.Indented));
+			_values = values;
+			var snapshot = GetSnapshot();
+			foreach (var subscriber in _subscribers)
+			{
+				subscriber(snapshot);
+			}
+		}
+
+		private class Snapshot(JObject values) : IGlobalAppSettingsSnapshot
+		{
+			public T Get<T>(string key)
+			{
+				var token = values.SelectToken(key);
+				return token == null || token.Type == JTokenType.Null ? default! : token.ToObject<T>()!;
+			}
+		}
+
+		private class Updater(GlobalAppSettings settings, JObject values) : IGlobalAppSettingsUpdater
+		{
+			private bool _disposed;
+
+			public T Get<T>(string key) => new Snapshot(values).Get<T>(key);
+
+			public void Set(string key, object? value)
+			{
+				JObject parent = values;
+				var names = key.Split('.');
+				for (int i = 0; i < names.Length - 1; i++)
+				{
+					parent = parent[names[i]] as JObject ?? (JObject)(parent[names[i]] = new JObject());
+				}
+				parent[names[^1]] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
+			}
+
+			public Task CommitAsync()
+			{
+				settings.Commit((JObject)values.DeepClone());
+				return Task.CompletedTask;
+			}
+
+			public void Dispose()
+			{
+				if (!_disposed)
+				{
+					_disposed = true;
+					settings._updateLock.Release();
+				}
+			}
+		}
+	}
+
+	public interface IGlobalAppSettingsSnapshot
+	{
+		/// <summary>
+		/// The value at a dotted key such as "web.url", or the type's default when it is not set.
+		/// </summary>
+		T Get<T>(string key);
+	}
+
+	public interface IGlobalAppSettingsUpdater : IGlobalAppSettingsSnapshot, IDisposable
+	{
+		void Set(string key, object? value);
+
+		Task CommitAsync();
+	}
+}

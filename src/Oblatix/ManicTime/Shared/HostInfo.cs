@@ -1,0 +1,29 @@
+using System;
+using System.Reflection;
+using Oblatix.ManicTime.Shared.AppSettings;
+
+namespace Oblatix.ManicTime.Shared
+{
+	public static class MainAssembly
+	{
+		public static Assembly Current { get; } = typeof(MainAssembly).Assembly;
+	}
+
+	public static class HostEnvironment
+	{
+		public static string Type =>
+			OperatingSystem.IsWindows() && !Environment.UserInteractive ? "WindowsService"
+			: Environment.GetEnvironmentVariable("DOTNET_RUNNING_IN_CONTAINER") == "true" ? "Container"
+			: "Console";
+	}
+
+	/// <summary>
+	/// Serves files from the server's folders; it only keeps the settings it is given.
+	/// </summary>
+	public static class FileServer
+	{
+		private static GlobalAppSettings? _appSettings;
+
+		public static void Initialize(GlobalAppSettings appSettings) => _appSettings = appSettings;
+	}
+}

@@ -1,0 +1,7 @@
+namespace Oblatix.ManicTime.Shared.Logging.LogEntries
+{
+	public class ApplicationStopLogEntry
+	{
+		public override string ToString() => "Application stopped.";
+	}
+}
