@@ -134,7 +134,7 @@ internal class DocumentVersionHasher
 
         // Reads metadata for every document in the collection, only to find the smallest
         // UpdatedUtcTime.
-        var metadata = await _documentDatabase.GetMetadataAsync("<collection>", DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false);
+        var metadata = await _documentDatabase.GetMetadataAsync(DocumentCollections.Users, DocumentQuery.All, CancellationToken.None).ToArrayAsync().ConfigureAwait(false);
         DateTime? oldestUpdatedUtcTime = metadata.MinBy(a => a.UpdatedUtcTime)?.UpdatedUtcTime;
         // Only the date is kept, so any time of day on the oldest date gives the same key.
         DateOnly? oldestUpdatedDate = oldestUpdatedUtcTime.HasValue ? DateOnly.FromDateTime(oldestUpdatedUtcTime.Value) : null;

@@ -28,7 +28,7 @@ public class ShellTests
 				Assert.Equal(server.Settings.GetSnapshot().Get<string>("web.url"), server.Start());
 				Assert.True(Directory.Exists(Path.Combine(server.Dir, "Data", "Logs")));
 				var response = await server.Client().GetAsync("ui-api/license");
-				Assert.Equal(HttpStatusCode.NotFound, response.StatusCode);
+				Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
 			}
 			Assert.Contains(" started.", console.ToString());
 			Assert.Contains(" stopped.", console.ToString());

@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
@@ -46,6 +47,15 @@ namespace Oblatix.ManicTime.Server
 			builder.RegisterType<StorageConfigurationStartupService>().As<IStartupService>().SingleInstance();
 			builder.RegisterType<DocumentDatabase>().SingleInstance();
 			builder.RegisterType<FileXmlRepository>().SingleInstance();
+			builder.RegisterType<LicenseDataProvider>().SingleInstance();
+			builder.RegisterType<LicenseLoader>().SingleInstance();
+			builder.RegisterType<LicenseWriter>().SingleInstance();
+			builder.RegisterType<DocumentVersionHasher>().SingleInstance();
+			builder.RegisterType<HashedWebCatApiKeyProvider>().SingleInstance();
+			builder.RegisterType<CloudWebCatApiKeyProvider>().SingleInstance();
+			builder.Register(c => _appSettings.GetSnapshot().MultitenancyEnabled()
+				? (IWebCatApiKeyProvider)c.Resolve<CloudWebCatApiKeyProvider>()
+				: c.Resolve<HashedWebCatApiKeyProvider>()).As<IWebCatApiKeyProvider>().SingleInstance();
 			builder.RegisterActiveDirectory();
 			IContainer container = null!;
 			builder.Register(_ => container).As<IContainer>().ExternallyOwned();

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Newtonsoft.Json.Linq;
 
 namespace Oblatix.ManicTime.Shared.AppSettings
 {
@@ -19,5 +20,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 		public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("authenticationType") ?? "ManicTime";
 
 		public static bool MultitenancyEnabled(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<bool>("multitenancy.enabled");
+
+		public static JObject? GetClientSettings(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<JObject>("clientSettings");
 	}
 }

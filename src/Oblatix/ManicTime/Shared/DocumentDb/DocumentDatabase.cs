@@ -1,7 +1,12 @@
+using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Oblatix.ManicTime.Shared.AppSettings;
 
 namespace Oblatix.ManicTime.Shared.DocumentDb
@@ -34,5 +39,45 @@ namespace Oblatix.ManicTime.Shared.DocumentDb
 			}
 			return connection;
 		}
+
+		public async Task SaveAsync(string collection, string id, object document, CancellationToken cancellationToken)
+		{
+			await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+			using var command = connection.CreateCommand();
+			command.CommandText = "INSERT OR REPLACE INTO Documents (Collection, Id, Json, UpdatedUtcTime) VALUES ($collection, $id, $json, $updated)";
+			command.Parameters.AddWithValue("$collection", collection);
+			command.Parameters.AddWithValue("$id", id);
+			command.Parameters.AddWithValue("$json", JsonConvert.SerializeObject(document));
+			command.Parameters.AddWithValue("$updated", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+			await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+		}
+
+		public async IAsyncEnumerable<DocumentMetadata> GetMetadataAsync(string collection, DocumentQuery query, [EnumeratorCancellation] CancellationToken cancellationToken)
+		{
+			await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+			using var command = connection.CreateCommand();
+			command.CommandText = "SELECT Id, UpdatedUtcTime FROM Documents WHERE Collection = $collection";
+			command.Parameters.AddWithValue("$collection", collection);
+			await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+			while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+			{
+				yield return new DocumentMetadata(reader.GetString(0), DateTime.Parse(reader.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind));
+			}
+		}
+	}
+
+	public record DocumentMetadata(string Id, DateTime UpdatedUtcTime);
+
+	/// <summary>
+	/// Which documents of a collection a read takes.
+	/// </summary>
+	public class DocumentQuery
+	{
+		public static readonly DocumentQuery All = new();
+	}
+
+	public static class DocumentCollections
+	{
+		public const string Users = "Users";
 	}
 }

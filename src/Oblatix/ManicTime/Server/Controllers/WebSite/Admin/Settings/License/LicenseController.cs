@@ -46,7 +46,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
             }
 
             // A trial reports only its seat count; name, key and expiry are not sent.
-            if (config.Key.Kind == LicenseType.Trial)
+            if (config.Key.Kind == LicenseKeyKind.Free)
             {
                 return new LicenseViewModel
                 {
@@ -62,7 +62,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.License
                 LicenseKey = config.Key.Secondary,
                 FreeUpgradeExpirationDate = config.Details.ExpiryDate?.ToDateTime(TimeOnly.MinValue),
                 Quantity = config.Details.SeatCount,
-                LicenseKeyHash = config.Details.HolderName
+                LicenseKeyHash = Licensing.LicenseKeyHashGenerator.GenerateHash(config.Key.Secondary!)
             };
         }
 

@@ -1,0 +1,8 @@
+using System.Threading.Tasks;
+
+namespace Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+
+public interface IWebCatApiKeyProvider
+{
+    Task<string> GetApiKeyAsync();
+}
