@@ -29,6 +29,11 @@ internal class LicenseInfo
 	/// </summary>
 	public LicenseStatus Status => new(!Details.IsPerpetual && Details.ExpiryDate < DateOnly.FromDateTime(DateTime.UtcNow));
 
+	/// <summary>
+	/// A full licence allows its seats; the trial sets no user limit.
+	/// </summary>
+	public LicenseLimits Limits => new(Details.SeatCount, null);
+
 	public LicenseTerms License => new(Key.Kind == LicenseKeyKind.Free ? LicenseType.Trial : LicenseType.License, Key.Serialize());
 }
 
@@ -53,5 +58,27 @@ internal class LicenseDataProvider
 			return null;
 		}
 		throw new NotSupportedException("The validation data's format is not known to this code.");
+	}
+}
+
+/// <summary>
+/// What a licence allows: how many users, and how many days of data are kept; null means no limit.
+/// </summary>
+internal record LicenseLimits(int? MaximumNumberOfUsers, int? MaxDataAge);
+
+internal static class LicenseInfoExtensions
+{
+	extension(LicenseInfo? license)
+	{
+		/// <summary>
+		/// The days of data that the licence keeps; without a licence, or with one that keeps all, null.
+		/// </summary>
+		public int? MaxDataAge => license?.Limits.MaxDataAge;
+
+		/// <summary>
+		/// The oldest time of data that the licence keeps, or null when it keeps all.
+		/// </summary>
+		public DateTime? GetMaxDataAge(TimeProvider timeProvider) =>
+			license.MaxDataAge is int days ? timeProvider.GetUtcNow().UtcDateTime.AddDays(-days) : null;
 	}
 }

@@ -5,11 +5,24 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Server.ActiveDirectory;
+using Oblatix.ManicTime.Server.Database;
+using Oblatix.ManicTime.Server.LeaveOfAbsence;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.Notifications;
+using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
+using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
+using Oblatix.ManicTime.Server.Security.ServerRoles;
+using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Server.Web;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Multitenancy;
+using Oblatix.ManicTime.Shared.ProductivityAndCategories;
+using Oblatix.ManicTime.Shared.Teams;
+using Oblatix.ManicTime.Shared.Timelines;
+using Oblatix.ManicTime.Shared.Users;
 using Oblatix.ManicTime.Shared.StartupServices;
 
 namespace Oblatix.ManicTime.Server
@@ -56,6 +69,24 @@ namespace Oblatix.ManicTime.Server
 			builder.Register(c => _appSettings.GetSnapshot().MultitenancyEnabled()
 				? (IWebCatApiKeyProvider)c.Resolve<CloudWebCatApiKeyProvider>()
 				: c.Resolve<HashedWebCatApiKeyProvider>()).As<IWebCatApiKeyProvider>().SingleInstance();
+			ConnectionStringHelper.ConnectionString = _appSettings.GetSnapshot().Get<string>("sqlServer.connectionString") ?? "";
+			builder.RegisterType<UserDatabase>().As<IUserDatabase>().SingleInstance();
+			builder.RegisterType<UserService>().As<IUserService>().SingleInstance();
+			builder.RegisterType<TeamDatabase>().SingleInstance();
+			builder.RegisterType<ServerRoleDatabase>().SingleInstance();
+			builder.RegisterType<LeaveService>().SingleInstance();
+			builder.RegisterType<LeaveTypeDatabase>().SingleInstance();
+			builder.RegisterType<AnnualLeaveDatabase>().SingleInstance();
+			builder.RegisterType<AssignmentUpdaterFactory>().SingleInstance();
+			builder.RegisterType<NotificationService>().SingleInstance();
+			builder.RegisterType<TagCombinationListDatabase>().SingleInstance();
+			builder.RegisterType<ScreenshotsDiagnosticsService>().SingleInstance();
+			builder.RegisterType<TimelineService>().As<ITimelineService>().SingleInstance();
+			builder.RegisterType<PasswordHasher>().SingleInstance();
+			builder.RegisterType<TokenGenerator>().SingleInstance();
+			builder.RegisterType<UserContextScopeFactory>().As<IUserContextScopeFactory>().SingleInstance();
+			builder.RegisterType<MultitenancySettings>().As<IMultitenancySettings>().SingleInstance();
+			builder.RegisterType<WindowsUserFinder>().As<IWindowsUserFinder>().SingleInstance();
 			builder.RegisterActiveDirectory();
 			IContainer container = null!;
 			builder.Register(_ => container).As<IContainer>().ExternallyOwned();

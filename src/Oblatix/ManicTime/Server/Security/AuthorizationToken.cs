@@ -21,6 +21,16 @@ namespace Oblatix.ManicTime.Server.Security
 	{
 		public const string OperationClaimType = "operation";
 
+		/// <summary>
+		/// No operation at all, for work done on a user's behalf without the user signed in.
+		/// </summary>
+		public static readonly AuthorizationToken NotSet = new([]);
+
+		/// <summary>
+		/// Every operation, for the server's own work.
+		/// </summary>
+		public static readonly AuthorizationToken Elevated = new(Enum.GetValues<Operation>());
+
 		private readonly HashSet<Operation> _operations;
 
 		public AuthorizationToken(IEnumerable<Operation> operations)

@@ -60,56 +60,6 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(userWithError, cancellationToken).ConfigureAwait(false);
     }
 
-    [SuppressMessage("Performance", "CA1861:Avoid constant arrays as arguments", Justification = "Using constant array in SingleOrDefault call is clearer than declaring temp variable.")]
-    public async Task<ServerUser?> SetPrimaryTeamAsync(int userId, int? primaryTeamId, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.SetPrimaryTeamAsync", null);
-
-        var user = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserId(userId), cancellationToken).ConfigureAwait(false)).SingleOrDefault();
-
-        if (user == null)
-        {
-            return null;
-        }
-
-        user = user.SetPrimaryTeamId(primaryTeamId);
-        return await _userDatabase.SaveAsync(user, cancellationToken).ConfigureAwait(false);
-    }
-
-    [SuppressMessage("Performance", "CA1861:Avoid constant arrays as arguments", Justification = "Using constant array in SingleOrDefault call is clearer than declaring temp variable.")]
-    public async Task<ServerUser?> UnlockUserAsync(IUserSource user, CancellationToken cancellationToken)
-    {
-        using var _ = Profiler.Task("UserService.UnlockUserAsync", null);
-
-        var manicTimeUser = (ManicTimeUser)user;
-
-        if (string.IsNullOrEmpty(manicTimeUser.LockSecret) || string.IsNullOrEmpty(manicTimeUser.Password) || string.IsNullOrEmpty(manicTimeUser.Token) || string.IsNullOrEmpty(manicTimeUser.CookieSecret))
-        {
-            throw new ArgumentException("UnlockUser arguments are missing.");
-        }
-
-        var storedUser = (await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserTypeAndKey(manicTimeUser.UserType, manicTimeUser.UserKey), CancellationToken.None).ConfigureAwait(false)).SingleOrDefault();
-
-        if (storedUser is not { LockSecret: not null })
-        {
-            return null;
-        }
-
-        if (!LockSecretsMatch(TripleDesCipher.Decrypt(storedUser.LockSecret), manicTimeUser.LockSecret))
-        {
-            // invalid lock secret
-            return null;
-        }
-
-        var newPasswordHash = _passwordHasher.HashPassword(manicTimeUser.Password);
-        var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
-        var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
-
-        var userWithNewPassword = storedUser.Unlock(newPasswordHash, token, cookieSecret);
-
-        return await _userDatabase.SaveAsync(userWithNewPassword, cancellationToken).ConfigureAwait(false);
-    }
-
     private static bool LockSecretsMatch(string? storedSecret, string? suppliedSecret)
     {
         if (storedSecret == null || suppliedSecret == null)

@@ -11,7 +11,6 @@ using Oblatix.ManicTime.Server.Database.SqlServer;
 using Oblatix.ManicTime.Server.IO;
 using Oblatix.ManicTime.Server.Logging;
 using Oblatix.ManicTime.Server.UiHandlers.App.Public.Login.ActiveDirectory;
-using Oblatix.ManicTime.Shared.Clients;
 using Oblatix.ManicTime.Shared.Users;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.HttpResults;
@@ -23,99 +22,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    /// <summary>
-    /// Runs the forget-password update first, then reads the user back on a second, newly opened
-    /// connection so the result shows the change.
-    /// </summary>
-    public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await using var command = new SqlCommand(
-            CommandStringHelper.PasswordReset.ForgetPasswordWindowsSecurity,
-            connection);
-        command.Parameters.AddWithValue("@UserId", manicTimeUser.UserId);
-        await command.ExecuteNonQueryAsync(cancellationToken);
-
-        return (await SqlCommandHelper.ReadAsync(
-            (await DatabaseExtensions.CreateOpenDatabaseConnectionAsync()),
-            CommandStringHelper.Users.SelectUserById,
-            [("@UserId", manicTimeUser.UserId)],
-            x => x.ReadUser()))!;
-    }
-
-    public async Task<ServerUser> ResetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        // Resets the user's secret and records the reset history before the user is read back.
-        await ResetManicTimeUserSecretAndRecordResetHistory(manicTimeUser);
-
-        return (await SqlCommandHelper.ReadAsync(
-            ConnectionStringHelper.ConnectionString,
-            CommandStringHelper.Users.SelectUserById,
-            [("@UserId", manicTimeUser.UserId)],
-            x => x.ReadUser()))!;
-    }
-
-    /// <summary>
-    /// Does a normal reset, then also runs the Windows-security reset statement, and returns the
-    /// refreshed user.
-    /// </summary>
-    public async Task<ServerUser> ResetPasswordHardAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
-    {
-        await ResetManicTimeUserSecretAndRecordResetHistory(manicTimeUser);
-
-        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await using var command = new SqlCommand(
-            CommandStringHelper.PasswordReset.ResetPasswordWindowsSecurity, connection);
-        command.Parameters.AddWithValue("@UserId", manicTimeUser.UserId);
-        await command.ExecuteNonQueryAsync(cancellationToken);
-
-        return (await SqlCommandHelper.ReadAsync(
-            (await DatabaseExtensions.CreateOpenDatabaseConnectionAsync()),
-            CommandStringHelper.Users.SelectUserById,
-            [("@UserId", manicTimeUser.UserId)],
-            x => x.ReadUser()))!;
-    }
-
-    public async Task ChangeUserEmailAsync(int userId, string? email, CancellationToken cancellationToken)
-    {
-        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await using var command = new SqlCommand(
-            $"update {SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users).Name}\n" +
-            $"set {SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users).ColumnRef("Email").Name}\n" +
-            $"  = @{SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
-                .ColumnRef("Email").ParameterName}\n" +
-            $"where {SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
-                .ColumnRef("UserId").Name}\n" +
-            $"  = @{SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
-                .ColumnRef("UserId").ParameterName}\n", connection);
-        // A null e-mail is stored as DBNull, which clears the column.
-        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
-            .ColumnRef("Email").ParameterName, email as object ?? DBNull.Value);
-        command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
-            .ColumnRef("UserId").ParameterName, userId);
-        await command.ExecuteNonQueryAsync(cancellationToken);
-    }
-
-    public async Task RemoveAllExpiredPasswordResetsAsync(CancellationToken cancellationToken)
-    {
-        await SqlCommandHelper.ExecuteNonQueryAsync(
-            CommandStringHelper.ConnectionString,
-            CommandStringHelper.PasswordReset.RemoveAllExpiredPasswordResets,
-            []
-        );
-    }
-
-    public async Task SetMailErrorAsync(int userId, string? mailError, CancellationToken cancellationToken)
-    {
-        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await using var command = new SqlCommand(
-            CommandStringHelper.Users.SetMailErrorById, connection);
-        command.Parameters.AddWithValue("@UserId", userId);
-        // A null error text is stored as DBNull, which clears the stored mail error.
-        command.Parameters.AddWithValue("@ErrorText", mailError as object ?? DBNull.Value);
-        await command.ExecuteNonQueryAsync(cancellationToken);
-    }
-
     [SupportedOSPlatform("windows")]
     private async Task UpdateUserDetailsFromActiveDirectoryAsync(ServerUser user, CancellationToken cancellationToken)
     {
@@ -154,7 +60,7 @@ public partial class UserService : IUserService
         // the DateLastSeen value below.
         if (dateLogonEnded.HasValue &&
             (!negativeDateLogonEnded.HasValue || dateLogonEnded > negativeDateLogonEnded))
-            Logger.LogInformation(LoggingMessages.Debug.UserLoggedOn(command, [], user));
+            _logger.LogInformation(LoggingMessages.Debug.UserLoggedOn(command, [], user));
 
         command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
             .ColumnRef("Username").ParameterName, user.Username);
@@ -196,7 +102,7 @@ public partial class UserService : IUserService
     private async Task RemoveAllUserReferencesAsync(ServerUser user, CancellationToken cancellationToken)
     {
         await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken);
+        await DeleteUserCustomWorkTimeAsync(user.UserId, cancellationToken);
         await DeleteUserTimelinesAsync(user.UserId, cancellationToken);
 
         await using var command = new SqlCommand(
@@ -210,15 +116,6 @@ public partial class UserService : IUserService
         await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
         await using var command = new SqlCommand(
             CommandStringHelper.CustomWorkWeeks.DeleteWorkTimeSettingsByUserId, connection);
-        command.Parameters.AddWithValue("@UserId", userId);
-        await command.ExecuteNonQueryAsync(cancellationToken);
-    }
-
-    private async Task DeleteUserTimelinesAsync(int userId, CancellationToken cancellationToken)
-    {
-        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await using var command = new SqlCommand(
-            CommandStringHelper.Timelines.DeleteByUserId, connection);
         command.Parameters.AddWithValue("@UserId", userId);
         await command.ExecuteNonQueryAsync(cancellationToken);
     }
@@ -245,20 +142,6 @@ public partial class UserService : IUserService
             CommandStringHelper.Users.SelectUserById,
             [("@UserId", serverUser.UserId)],
             x => x.ReadUser()))!;
-    }
-
-    public async Task<bool> IsUserCountBelowLicenseLimitAsync(CancellationToken cancellationToken = default)
-    {
-        await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync();
-        await using var command = new SqlCommand(
-            CommandStringHelper.Users.CountUnsetCookieSecrets, connection);
-        // The scalar is cast straight to int, so the query must return a non-null integer.
-        var unsetUserCount = (int)(await command.ExecuteScalarAsync(cancellationToken))!;
-
-        // An unlimited licence always passes. Otherwise the count must stay strictly below the
-        // default limit. For example, with a limit of 10, a count of 9 passes and 10 fails.
-        return AttributeHelper.UserNameBasedLicenseLimit.NotLimited ||
-               unsetUserCount < AttributeHelper.UserNameBasedLicenseLimit.Default;
     }
 
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetAllowedOperationsAsync(

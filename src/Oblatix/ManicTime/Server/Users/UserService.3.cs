@@ -23,7 +23,7 @@ public partial class UserService : IUserService
 
         user = user.UserType switch
         {
-            "ManicTime" => user.Update(email, user.Name, email),
+            "ManicTime" => user.Update(email, user.DisplayName, email),
             "Windows" => user.Update(user.Username, user.DisplayName, user.UserKey, email),
             _ => throw new UserNotFoundException()
         };
@@ -36,43 +36,6 @@ public partial class UserService : IUserService
         await _userDatabase.SaveAsync(user, CancellationToken.None).ConfigureAwait(false);
 
         _logger.LogInformation($"User updated: {user.UserId},{user.UserKey},{user.Username}");
-    }
-
-    public async Task<ServerUser> CreateUserAsync(IUserSource manicTimeUser, CancellationToken cancellationToken)
-    {
-        using var progress = Profiler.Task("UserService.CreateUserAsync");
-
-        var user = (ManicTimeUser)manicTimeUser;
-
-        if (string.IsNullOrEmpty(user.LockSecret)
-            || string.IsNullOrEmpty(user.Username)
-            || !user.ValidateEmail())
-        {
-            throw new ArgumentException("CreateUser arguments are invalid or missing.");
-        }
-        
-        var encryptedSecret = TripleDesCipher.Encrypt(user.LockSecret!);
-
-        var serverUser = ServerUser.CreateNew("ManicTime",
-                                              user.UserKey,
-                                              user.Username,
-                                              user.DisplayName,
-                                              null,
-                                              null,
-                                              null,
-                                              null,
-                                              encryptedSecret,
-                                              1,
-                                              null);
-
-        var isBelowUserLimit = await IsUserCountBelowLicenseLimitAsync(cancellationToken).ConfigureAwait(false);
-
-        if (!isBelowUserLimit)
-        {
-            serverUser = serverUser.Archive();
-        }
-
-        return await _userDatabase.SaveAsync(serverUser, cancellationToken).ConfigureAwait(false);
     }
 
     public async Task<bool> UpdatePasswordAsync(int currentUserId, ServerUser user, ServerUserOperation serverUserOperation, CancellationToken cancellationToken)

@@ -11,27 +11,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task DeleteAsync(int userId, CancellationToken cancellationToken)
-    {
-        using var profile = Profiler.Task("UserService.Delete");
-
-        ServerUser[] users =
-            await _userDatabase.GetAsync(UserDatabaseQuery.All.WithUserIds([userId]), cancellationToken)
-                               .ConfigureAwait(false);
-
-        // SingleOrDefault throws if the query returns more than one user for the id.
-        var user = users.SingleOrDefault();
-        // A missing or already deleted user is a no-op, so repeating the call is harmless.
-        if (user == null || user.Deleted)
-            return;
-
-        // The deleted flag is saved before references are removed, and the returned copy replaces
-        // the loaded one.
-        user = await _userDatabase.SaveAsync(user.Delete(), cancellationToken).ConfigureAwait(false);
-
-        await RemoveAllUserReferencesAsync(user, cancellationToken).ConfigureAwait(false);
-    }
-
     private async Task DeleteUserCustomWorkTimeAsync(int userId, CancellationToken cancellationToken)
     {
         IGlobalAppSettingsSnapshot snapshot = _globalAppSettings.GetSnapshot(null, verifyShared: false);

@@ -6,15 +6,6 @@ namespace Oblatix.ManicTime.Server.Users;
 
 public partial class UserService : IUserService
 {
-    public async Task<ServerUser> GetAsync(IUserSource userSource, CancellationToken cancellationToken)
-    {
-        using var __ = Profiler.Task("UserService.GetAsync");
-        var qualifier = UserDatabaseQuery.All.WithUserTypeAndKey(userSource.UserType, userSource.UserKey);
-        var users = await _userDatabase.GetAsync(qualifier, cancellationToken).ConfigureAwait(false);
-
-        return users.SingleOrDefault();
-    }
-
     public async Task<Dictionary<int, IReadOnlySet<ServerUserOperation>>> GetUsersOperations(IEnumerable<ServerUser> users,
         int currentUserId,
         CancellationToken cancellationToken)

@@ -2,24 +2,16 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.Server.Reporting.Activities;
 using Oblatix.ManicTime.Server.Screenshots;
 using Microsoft.Extensions.Logging;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
-using Oblatix.ManicTime.Shared.AppSettings.Impl;
-using Oblatix.ManicTime.Server.LeaveOfAbsence.Notifications;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.CompensationLeaves.Storage;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Settings;
-using Oblatix.ManicTime.Shared.AppSettings.Backgrounds;
 using Oblatix.ManicTime.Shared.AppSettings.Email;
-using Oblatix.ManicTime.Shared.Diagnostics;
 using Oblatix.ManicTime.Shared.Profiling;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Users;
-using Oblatix.ManicTime.Shared.Users.Roles;
-using Oblatix.ManicTime.Shared.Utilities;
 using Oblatix.ManicTime.Shared.Teams;
 namespace Oblatix.ManicTime.Server.Users;
 
@@ -81,7 +73,7 @@ public partial class UserService : IUserService
             }
         }
 
-        await DeleteCustomWorkTimeSettingsAsync(user.UserId, cancellationToken).ConfigureAwait(false);
+        await DeleteUserCustomWorkTimeAsync(user.UserId, cancellationToken).ConfigureAwait(false);
 
         await _screenshotsDiagnosticsService.DeleteScreenshotsForUserAsync(user.UserId.ToString(), cancellationToken).ConfigureAwait(false);
 

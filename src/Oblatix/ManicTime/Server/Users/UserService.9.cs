@@ -32,10 +32,10 @@ namespace Oblatix.ManicTime.Server.Users
 			foreach (var (username, users) in duplicateUsernamesByUsername)
 			{
 				var windowsUser = _globalAppSettings.GetSnapshot(allowLiveSettings: false).AuthenticationType() == "Windows"
-					? _windowsUserFinder.Find(username)
+					? _windowsUserFinder.Find(_multitenancySettings.Domain, username)
 					: null;
 
-				var activeUser = windowsUser is not null ? users.SingleOrDefault(user => user.UserKey == windowsUser.Sid) ?? users[0] : users[0];
+				var activeUser = windowsUser is not null ? users.SingleOrDefault(user => user.UserKey == windowsUser.UserKey) ?? users[0] : users[0];
 
 				var i = 0;
 				foreach (var user in users.Where(user => user != activeUser))

@@ -8,14 +8,11 @@ using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Screenshots;
 using Oblatix.ManicTime.Server.Security;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.Security;
-using Oblatix.ManicTime.Server.UiHandlers.App.PrivateContent.Components.Administration.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.AsyncHelpers;
 using Oblatix.ManicTime.Shared.Development;
 using Oblatix.ManicTime.Shared.Multitenancy;
 using Oblatix.ManicTime.Shared.ProductivityAndCategories;
-using Oblatix.ManicTime.Shared.ProductivityAndCategories.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -109,7 +106,7 @@ namespace Oblatix.ManicTime.Server.Users
                 // removed according to that age limit.
                 await _leaveService.RemoveWithAllRequestsAsync(
                     new RemovedUserReferenceFilter(
-                        _licenseReader.CurrentLicense.GetMaxDataAge(_timeProvider)),
+                        _licenseReader.BuildLicense().GetMaxDataAge(_timeProvider)),
                     cancellationToken);
 
                 await _assignmentUpdaterFactory.Create().UnassignAnnotationsOnAssignmentRulesById(
@@ -129,7 +126,7 @@ namespace Oblatix.ManicTime.Server.Users
                 // age in days rather than all being dropped.
                 await _timelineService.ClearOwnerReferencesAsync(
                     ownerId: userId,
-                    keepReferencesByDataAgeThresholdInDays: _licenseReader.CurrentLicense.MaxDataAge,
+                    keepReferencesByDataAgeThresholdInDays: _licenseReader.BuildLicense().MaxDataAge,
                     cancellationToken: cancellationToken);
 
                 await _tagCombinationListDatabase.ClearOwnerReferencesAsync(
@@ -153,7 +150,7 @@ namespace Oblatix.ManicTime.Server.Users
             using (var userContextScope = _userContextScopeFactory.CreateElevated())
             {
                 await _leaveService.RemoveAllDeletedUsersAsync(new RemovedUserReferenceFilter(
-                    _licenseReader.CurrentLicense.GetMaxDataAge(_timeProvider)), cancellationToken);
+                    _licenseReader.BuildLicense().GetMaxDataAge(_timeProvider)), cancellationToken);
 
                 await _assignmentUpdaterFactory.Create().UnassignAnnotationsOnAssignmentRulesOnDeletedUsers(
                     userContextScope.CreateUserContext(_globalAppSettings.DefaultTimeZoneId),
@@ -166,7 +163,7 @@ namespace Oblatix.ManicTime.Server.Users
                 await _userDatabase.DeleteScreenshotSettingsForMissingUsersAsync(cancellationToken);
 
                 await _timelineService.DeleteReferencesToDeletedUsersAsync(
-                    keepReferencesByDataAgeThresholdInDays: _licenseReader.CurrentLicense.MaxDataAge,
+                    keepReferencesByDataAgeThresholdInDays: _licenseReader.BuildLicense().MaxDataAge,
                     cancellationToken: cancellationToken);
 
                 await _tagCombinationListDatabase.DeleteReferencesToDeletedUsersAsync(
@@ -214,7 +211,7 @@ namespace Oblatix.ManicTime.Server.Users
                     user.FullName = adUserDetails.FullName;
                     user.IsEnabled = adUserDetails.IsEnabled;
 
-                    await _userDatabase.UpdateUserDetailsFromActiveDirectoryAsync(
+                    await UpdateUserDetailsFromActiveDirectoryAsync(
                         user,
                         cancellationToken);
                 }
@@ -366,7 +363,7 @@ namespace Oblatix.ManicTime.Server.Users
                                     string adDomainParameterName = $"@adDomain{valuesIndex}";
                                     parameters.Add(new Microsoft.Data.SqlClient.SqlParameter(adUsernameParameterName, matchingAdUser.Username));
                                     parameters.Add(new Microsoft.Data.SqlClient.SqlParameter(adDomainParameterName, adDomain));
-                                    values.Append($"({usernameParameterName}1,{usernameParameterName}2,{adUsernameParameterName},{adDomainParameterName},{matchingAdUser.Id}, 1)");
+                                    values.Append($"({usernameParameterName}1,{usernameParameterName}2,{adUsernameParameterName},{adDomainParameterName},{matchingAdUser.UserId}, 1)");
 
                                     originalUsernameIndex = i + 1;
                                     break;
@@ -389,12 +386,12 @@ namespace Oblatix.ManicTime.Server.Users
                             {
                                 if (valuesIndex != 0)
                                     values.Append(',');
-                                values.Append($"({usernameParameterName}1,{usernameParameterName}2,{usernameParameterName}3+'\\'+{usernameParameterName}4, {usernameParameterName}5, {user.Id}, 0),");
-                                values.Append($"({usernameParameterName}6,{usernameParameterName}7,{usernameParameterName}8+'\\'+{usernameParameterName}9, {usernameParameterName}10, {user.Id}, 0),");
+                                values.Append($"({usernameParameterName}1,{usernameParameterName}2,{usernameParameterName}3+'\\'+{usernameParameterName}4, {usernameParameterName}5, {user.UserId}, 0),");
+                                values.Append($"({usernameParameterName}6,{usernameParameterName}7,{usernameParameterName}8+'\\'+{usernameParameterName}9, {usernameParameterName}10, {user.UserId}, 0),");
                                 // The comma after the first two fallback rows, together with the
                                 // leading comma at the next row, keeps the VALUES list well
                                 // formed.
-                                values.Append($"({usernameParameterName}11,{usernameParameterName}12,{usernameParameterName}13+'@'+{usernameParameterName}14,{usernameParameterName}14, {user.Id}, 0)");
+                                values.Append($"({usernameParameterName}11,{usernameParameterName}12,{usernameParameterName}13+'@'+{usernameParameterName}14,{usernameParameterName}14, {user.UserId}, 0)");
                                 break;
                             }
                         }

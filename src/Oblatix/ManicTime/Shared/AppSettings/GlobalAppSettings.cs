@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
@@ -25,14 +27,48 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 			_values = File.Exists(_path) ? JObject.Parse(File.ReadAllText(_path)) : new JObject();
 		}
 
-		public IGlobalAppSettingsSnapshot GetSnapshot() => new Snapshot(_values);
+		/// <summary>
+		/// The values as they are now; with scopes, each scope's own values stand over the global ones.
+		/// Settings here are always the committed ones, so the two flags change nothing.
+		/// </summary>
+		public IGlobalAppSettingsSnapshot GetSnapshot(SettingsScope[]? scopes = null, bool verifyShared = true, bool allowLiveSettings = true)
+		{
+			var values = _values;
+			foreach (var scope in scopes ?? [])
+			{
+				if (_values["scopes"]?[scope.Key] is JObject scopeValues)
+				{
+					values = (JObject)values.DeepClone();
+					values.Merge(scopeValues);
+				}
+			}
+			return new Snapshot(values);
+		}
 
 		public IGlobalAppSettingsSnapshot GetSnapshotForGlobalScope() => GetSnapshot();
 
-		public async Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync()
+		public Task<IGlobalAppSettingsUpdater> GetUpdaterForGlobalScopeAsync(CancellationToken cancellationToken = default) => GetUpdaterAsync([], null, cancellationToken);
+
+		/// <summary>
+		/// An updater for the settings scopes of the current user context, or the global one outside it.
+		/// </summary>
+		public Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(CancellationToken cancellationToken) =>
+			GetUpdaterAsync(Users.UserContext.Current?.SettingsScopes ?? [], null, cancellationToken);
+
+		/// <summary>
+		/// An updater for the values of the first scope given, or the global values without one.
+		/// </summary>
+		public async Task<IGlobalAppSettingsUpdater> GetUpdaterAsync(SettingsScope[] scopes, string? reason, CancellationToken cancellationToken)
 		{
-			await _updateLock.WaitAsync().ConfigureAwait(false);
-			return new Updater(this, (JObject)_values.DeepClone());
+			await _updateLock.WaitAsync(cancellationToken).ConfigureAwait(false);
+			var root = (JObject)_values.DeepClone();
+			var target = root;
+			foreach (var scope in scopes.Take(1))
+			{
+				var scopeValues = root["scopes"] as JObject ?? (JObject)(root["scopes"] = new JObject());
+				target = scopeValues[scope.Key] as JObject ?? (JObject)(scopeValues[scope.Key] = new JObject());
+			}
+			return new Updater(this, root, target);
 		}
 
 		public IDisposable Subscribe(Action<IGlobalAppSettingsSnapshot> onCommitted)
@@ -62,9 +98,13 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 			}
 		}
 
-		private class Updater(GlobalAppSettings settings, JObject values) : IGlobalAppSettingsUpdater
+		private class Updater(GlobalAppSettings settings, JObject root, JObject values) : IGlobalAppSettingsUpdater
 		{
 			private bool _disposed;
+
+			public IEnumerable<string> GetAllRootKeys() => values.Properties().Select(a => a.Name).ToArray();
+
+			public void Delete(string key) => values.SelectToken(key)?.Parent?.Remove();
 
 			public T Get<T>(string key) => new Snapshot(values).Get<T>(key);
 
@@ -79,9 +119,9 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 				parent[names[^1]] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
 			}
 
-			public Task CommitAsync()
+			public Task CommitAsync(CancellationToken cancellationToken = default)
 			{
-				settings.Commit((JObject)values.DeepClone());
+				settings.Commit((JObject)root.DeepClone());
 				return Task.CompletedTask;
 			}
 
@@ -108,6 +148,10 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 	{
 		void Set(string key, object? value);
 
-		Task CommitAsync();
+		void Delete(string key);
+
+		IEnumerable<string> GetAllRootKeys();
+
+		Task CommitAsync(CancellationToken cancellationToken = default);
 	}
 }

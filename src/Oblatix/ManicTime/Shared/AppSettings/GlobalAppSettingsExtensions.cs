@@ -15,6 +15,9 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 		public static string LogsDir(this IGlobalAppSettingsSnapshot snapshot) =>
 			Path.Combine(snapshot.DataDir(), snapshot.Get<string>("logsDir") ?? "Logs");
 
+		public static string ScreenshotsDir(this IGlobalAppSettingsSnapshot snapshot) =>
+			Path.Combine(snapshot.DataDir(), snapshot.Get<string>("screenshots.dir") ?? "Screenshots");
+
 		public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<DateTime?>("minActivityDate");
 
 		public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("authenticationType") ?? "ManicTime";

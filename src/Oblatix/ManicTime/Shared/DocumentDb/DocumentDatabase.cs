@@ -52,6 +52,55 @@ namespace Oblatix.ManicTime.Shared.DocumentDb
 			await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
 		}
 
+		public async Task<T?> GetAsync<T>(string collection, string id, CancellationToken cancellationToken)
+		{
+			await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+			using var command = connection.CreateCommand();
+			command.CommandText = "SELECT Json FROM Documents WHERE Collection = $collection AND Id = $id";
+			command.Parameters.AddWithValue("$collection", collection);
+			command.Parameters.AddWithValue("$id", id);
+			return await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is string json ? JsonConvert.DeserializeObject<T>(json) : default;
+		}
+
+		public async Task<T[]> GetAllAsync<T>(string collection, CancellationToken cancellationToken)
+		{
+			await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+			using var command = connection.CreateCommand();
+			command.CommandText = "SELECT Json FROM Documents WHERE Collection = $collection ORDER BY length(Id), Id";
+			command.Parameters.AddWithValue("$collection", collection);
+			await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+			var documents = new List<T>();
+			while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+			{
+				documents.Add(JsonConvert.DeserializeObject<T>(reader.GetString(0))!);
+			}
+			return documents.ToArray();
+		}
+
+		public async Task DeleteAsync(string collection, string id, CancellationToken cancellationToken)
+		{
+			await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+			using var command = connection.CreateCommand();
+			command.CommandText = "DELETE FROM Documents WHERE Collection = $collection AND Id = $id";
+			command.Parameters.AddWithValue("$collection", collection);
+			command.Parameters.AddWithValue("$id", id);
+			await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+		}
+
+		/// <summary>
+		/// Deletes the documents of a collection that the predicate picks.
+		/// </summary>
+		public async Task DeleteWhereAsync<T>(string collection, Func<T, bool> predicate, Func<T, string> getId, CancellationToken cancellationToken)
+		{
+			foreach (var document in await GetAllAsync<T>(collection, cancellationToken).ConfigureAwait(false))
+			{
+				if (predicate(document))
+				{
+					await DeleteAsync(collection, getId(document), cancellationToken).ConfigureAwait(false);
+				}
+			}
+		}
+
 		public async IAsyncEnumerable<DocumentMetadata> GetMetadataAsync(string collection, DocumentQuery query, [EnumeratorCancellation] CancellationToken cancellationToken)
 		{
 			await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Reactive.Disposables;
 using Oblatix.ManicTime.Shared.Logging;
 
@@ -19,6 +20,8 @@ namespace Oblatix.ManicTime.Shared.Profiling
 			var stopwatch = Stopwatch.StartNew();
 			return Disposable.Create(() => Tasks.AddOrUpdate(name, (1, stopwatch.Elapsed), (_, a) => (a.Count + 1, a.Total + stopwatch.Elapsed)));
 		}
+
+		public static IDisposable Task([CallerMemberName] string name = "", object? details = null) => NewTask(name);
 
 		internal static string Summary() => string.Join("; ", Tasks.Select(a => $"{a.Key} x{a.Value.Count} {a.Value.Total.TotalMilliseconds:0} ms"));
 	}

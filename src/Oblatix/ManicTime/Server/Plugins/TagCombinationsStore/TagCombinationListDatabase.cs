@@ -1,0 +1,50 @@
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Users;
+
+namespace Oblatix.ManicTime.Server.Plugins.TagCombinationsStore
+{
+	public record TagCombinationList(string Id, int? OwnerId, string Tenant, string[] TagCombinations);
+
+	/// <summary>
+	/// Lists of tag combinations, one document each, with the user that owns it and its tenant.
+	/// </summary>
+	public class TagCombinationListDatabase
+	{
+		public const string Collection = "TagCombinationLists";
+
+		private readonly DocumentDatabase _documentDatabase;
+		private readonly IUserDatabase _userDatabase;
+
+		public TagCombinationListDatabase(DocumentDatabase documentDatabase, IUserDatabase userDatabase)
+		{
+			_documentDatabase = documentDatabase;
+			_userDatabase = userDatabase;
+		}
+
+		/// <summary>
+		/// The owner's lists stay, with no owner.
+		/// </summary>
+		public async Task ClearOwnerReferencesAsync(int ownerId, CancellationToken cancellationToken)
+		{
+			foreach (var list in (await _documentDatabase.GetAllAsync<TagCombinationList>(Collection, cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerId == ownerId))
+			{
+				await _documentDatabase.SaveAsync(Collection, list.Id, list with { OwnerId = null }, cancellationToken).ConfigureAwait(false);
+			}
+		}
+
+		public async Task DeleteReferencesToDeletedUsersAsync(CancellationToken cancellationToken)
+		{
+			var userIds = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+			foreach (var list in (await _documentDatabase.GetAllAsync<TagCombinationList>(Collection, cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerId is int ownerId && !userIds.Contains(ownerId)))
+			{
+				await ClearOwnerReferencesAsync(list.OwnerId!.Value, cancellationToken).ConfigureAwait(false);
+			}
+		}
+
+		public Task DeleteAllForTenantAsync(CancellationToken cancellationToken) =>
+			_documentDatabase.DeleteWhereAsync<TagCombinationList>(Collection, a => a.Tenant == UserContext.Tenant, a => a.Id, cancellationToken);
+	}
+}

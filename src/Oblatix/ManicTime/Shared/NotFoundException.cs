@@ -1,0 +1,6 @@
+using System;
+
+namespace Oblatix.ManicTime.Shared
+{
+	public class NotFoundException(string message) : Exception(message);
+}

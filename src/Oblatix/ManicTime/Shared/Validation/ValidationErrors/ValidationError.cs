@@ -1,0 +1,4 @@
+namespace Oblatix.ManicTime.Shared.Validation.ValidationErrors
+{
+	public record ValidationError(string ErrorMessage);
+}
