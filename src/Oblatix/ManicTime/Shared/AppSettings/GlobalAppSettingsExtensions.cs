@@ -18,6 +18,8 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 		public static string ScreenshotsDir(this IGlobalAppSettingsSnapshot snapshot) =>
 			Path.Combine(snapshot.DataDir(), snapshot.Get<string>("screenshots.dir") ?? "Screenshots");
 
+		public static void SetScreenshotsEnabled(IGlobalAppSettingsUpdater updater, bool enabled) => updater.Set("screenshots.enabled", enabled);
+
 		public static DateTime? MinActivityDate(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<DateTime?>("minActivityDate");
 
 		public static string AuthenticationType(this IGlobalAppSettingsSnapshot snapshot) => snapshot.Get<string>("authenticationType") ?? "ManicTime";

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.Versioning;
 using System.Threading;
 using System.Threading.Tasks;
-using Oblatix.ManicTime.DataAccess.ActivityStore;
 using Oblatix.ManicTime.Server.ClientSettings.Dto;
 using Oblatix.ManicTime.Server.ClientSettings.Source;
 using Oblatix.ManicTime.Server.Security;
