@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server
 			    {
 			        return null;
 			    }
-                var users = await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerId).ConfigureAwait(false);
+                var users = await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerUserId).ConfigureAwait(false);
 			    var ownerUsers = users.SingleOrDefault();
 				return Tuple.Create(timelineKey, (ownerUsers == null ? "" : ownerUsers.DisplayName), timeline.GetDeviceDisplayName(null), timeline.Schema.Type.Name);
 			}

@@ -14,19 +14,24 @@ namespace Oblatix.ManicTime.Shared.Teams
 		public Team RemoveMember(int userId) => this with { Members = Members.Where(a => a.UserId != userId).ToArray() };
 	}
 
+	public record TeamSaved(Team Team);
+
 	/// <summary>
-	/// Teams, one document each, keyed by team id.
+	/// Teams, one document each, keyed by team id. Each save is published to Saved.
 	/// </summary>
 	public class TeamDatabase
 	{
 		public const string Collection = "Teams";
 
 		private readonly DocumentDatabase _documentDatabase;
+		private readonly Subject<TeamSaved> _saved = new();
 
 		public TeamDatabase(DocumentDatabase documentDatabase)
 		{
 			_documentDatabase = documentDatabase;
 		}
+
+		public IObservable<TeamSaved> Saved => _saved;
 
 		public Task<Team[]> GetAllAsync(CancellationToken cancellationToken) => _documentDatabase.GetAllAsync<Team>(Collection, cancellationToken);
 
@@ -35,6 +40,7 @@ namespace Oblatix.ManicTime.Shared.Teams
 		public async Task<Team> SaveAsync(Team team, CancellationToken cancellationToken)
 		{
 			await _documentDatabase.SaveAsync(Collection, team.Id.ToString(), team, cancellationToken).ConfigureAwait(false);
+			_saved.OnNext(new TeamSaved(team));
 			return team;
 		}
 	}

@@ -38,7 +38,7 @@ namespace Oblatix.ManicTime.Shared.Users
 		Task<ServerUser[]> GetAsync(UserDatabaseQuery query, CancellationToken cancellationToken);
 		Task<ServerUser[]> GetAllUsersAsync(CancellationToken cancellationToken);
 		Task<ServerUser[]> GetUsersAsync(string timeZoneId, DateTime utcNow, CancellationToken cancellationToken);
-		Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds);
+		Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, int? userId);
 		Task<ServerUser?> TryGetAsync(int userId, CancellationToken cancellationToken);
 		Task<ServerUser?> TryGetAsync(string username, CancellationToken cancellationToken);
 		Task<ServerUser> SaveAsync(ServerUser user, CancellationToken cancellationToken);
@@ -78,7 +78,10 @@ namespace Oblatix.ManicTime.Shared.Users
 		/// </summary>
 		public Task<ServerUser[]> GetUsersAsync(string timeZoneId, DateTime utcNow, CancellationToken cancellationToken) => GetAllUsersAsync(cancellationToken);
 
-		public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, params int[] userIds) => GetAsync(UserDatabaseQuery.All.WithUserIds(userIds), cancellationToken);
+		/// <summary>
+		/// The user with the id, if there is one; none for no id.
+		/// </summary>
+		public Task<ServerUser[]> GetUsersAsync(CancellationToken cancellationToken, int? userId) => GetAsync(UserDatabaseQuery.All.WithUserIds(userId is int id ? [id] : []), cancellationToken);
 
 		public Task<ServerUser?> TryGetAsync(int userId, CancellationToken cancellationToken) =>
 			_documentDatabase.GetAsync<ServerUser>(DocumentCollections.Users, userId.ToString(), cancellationToken);

@@ -46,10 +46,10 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.MyTimeline
             var sourceTimeline = await this._timelineService.GetTimelineAsync(sourceTimelineKey, CancellationToken.None).ConfigureAwait(false);
             if (sourceTimeline is null) { throw new NotFoundException($"Timeline {sourceTimelineKey} not found!"); }
 
-            var serverTagTimeline = await this._serverTagTimelineService.GetServerTagTimelineAsync(sourceTimeline.OwnerId, cancellationToken).ConfigureAwait(false);
+            var serverTagTimeline = await this._serverTagTimelineService.GetServerTagTimelineAsync(sourceTimeline.OwnerUserId, cancellationToken).ConfigureAwait(false);
             if (serverTagTimeline is null)
             {
-                throw new OperationValidationException($"Server tag timeline for user {sourceTimeline.OwnerId} not found!");
+                throw new OperationValidationException($"Server tag timeline for user {sourceTimeline.OwnerUserId} not found!");
             }
             // Merging the server tag timeline into itself would import its own tags and then
             // delete it.

@@ -1,7 +1,3 @@
-using Oblatix.ManicTime.Server.GlobalStorage.Models;
-using Oblatix.ManicTime.Server.TimelineFiles;
-using Oblatix.ManicTime.Shared.Devices;
-using Oblatix.ManicTime.Shared.Entities;
 using Oblatix.ManicTime.Shared.Teams;
 using System;
 
