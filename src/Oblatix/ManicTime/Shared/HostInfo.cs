@@ -18,7 +18,8 @@ namespace Oblatix.ManicTime.Shared
 	}
 
 	/// <summary>
-	/// Serves files from the server's folders; it only keeps the settings it is given.
+	/// The server's file serving; here it only keeps the settings it is given, as nothing in this
+	/// code serves files.
 	/// </summary>
 	public static class FileServer
 	{

@@ -100,12 +100,12 @@ namespace Oblatix.ManicTime.Server.PrimaryTeams
             {
                 await _primaryTeamUpdater.UpdateAsync(_stopping.Token).ConfigureAwait(false);
             }
-            catch (Exception ex) when (!_stopping.IsCancellationRequested)
+            catch (Exception ex)
             {
-                Shared.Logging.ApplicationLog.WriteError(ex);
-            }
-            catch (OperationCanceledException)
-            {
+                if (!_stopping.IsCancellationRequested)
+                {
+                    Shared.Logging.ApplicationLog.WriteError(ex);
+                }
             }
         }
     }
