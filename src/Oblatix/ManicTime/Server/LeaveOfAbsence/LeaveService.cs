@@ -41,7 +41,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 		/// </summary>
 		public async Task RemoveWithAllRequestsAsync(RemovedUserReferenceFilter filter, CancellationToken cancellationToken)
 		{
-			var userIds = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
 			await _documentDatabase.DeleteWhereAsync<LeaveRequest>(Collection, a => !userIds.Contains(a.UserId) && filter.Applies(a.Date), a => a.Id, cancellationToken).ConfigureAwait(false);
 		}
 

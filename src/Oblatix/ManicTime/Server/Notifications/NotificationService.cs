@@ -34,7 +34,7 @@ namespace Oblatix.ManicTime.Server.Notifications
 		/// </summary>
 		public async Task DeleteAllUnusedNotificationsAsync(CancellationToken cancellationToken)
 		{
-			var userIds = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
 			await _documentDatabase.DeleteWhereAsync<Notification>(Collection, a => !userIds.Contains(a.UserId), a => a.Id, cancellationToken).ConfigureAwait(false);
 		}
 	}

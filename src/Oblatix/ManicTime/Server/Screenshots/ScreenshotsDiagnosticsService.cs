@@ -35,7 +35,7 @@ namespace Oblatix.ManicTime.Server.Screenshots
 
 		public async Task DeleteScreenshotsOnMissingUsersAsync(CancellationToken cancellationToken)
 		{
-			var userIds = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId.ToString()).ToHashSet();
+			var userIds = (await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.ToString()).ToHashSet();
 			var screenshotsDir = new DirectoryInfo(_appSettings.GetSnapshot().ScreenshotsDir());
 			foreach (var userDir in screenshotsDir.Exists ? screenshotsDir.GetDirectories() : [])
 			{

@@ -61,7 +61,7 @@ namespace Oblatix.ManicTime.Shared.ProductivityAndCategories
 
 		public async Task UnassignAnnotationsOnAssignmentRulesOnDeletedUsers(UserContext userContext, string timeZoneId)
 		{
-			var userIds = (await _userDatabase.GetAllUsersAsync(CancellationToken.None).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+			var userIds = await _userDatabase.GetUserIdsAsync(CancellationToken.None).ConfigureAwait(false);
 			await UnassignAsync(a => !userIds.Contains(a)).ConfigureAwait(false);
 		}
 

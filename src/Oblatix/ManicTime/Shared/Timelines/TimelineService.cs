@@ -61,25 +61,24 @@ namespace Oblatix.ManicTime.Shared.Timelines
 		/// <summary>
 		/// With a threshold, timelines updated within that many days keep their owner.
 		/// </summary>
-		public async Task ClearOwnerReferencesAsync(int ownerId, int? keepReferencesByDataAgeThresholdInDays, CancellationToken cancellationToken)
+		public Task ClearOwnerReferencesAsync(int ownerId, int? keepReferencesByDataAgeThresholdInDays, CancellationToken cancellationToken) =>
+			ClearOwnersAsync(a => a == ownerId, keepReferencesByDataAgeThresholdInDays, cancellationToken);
+
+		public async Task DeleteReferencesToDeletedUsersAsync(int? keepReferencesByDataAgeThresholdInDays, CancellationToken cancellationToken)
+		{
+			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
+			await ClearOwnersAsync(a => !userIds.Contains(a), keepReferencesByDataAgeThresholdInDays, cancellationToken).ConfigureAwait(false);
+		}
+
+		private async Task ClearOwnersAsync(Func<int, bool> isCleared, int? keepReferencesByDataAgeThresholdInDays, CancellationToken cancellationToken)
 		{
 			var keepAfter = _timeProvider.GetUtcNow().UtcDateTime.AddDays(-keepReferencesByDataAgeThresholdInDays ?? 0);
-			foreach (var timeline in (await GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerUserId == ownerId))
+			foreach (var timeline in (await GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerUserId is int ownerId && isCleared(ownerId)))
 			{
 				if (keepReferencesByDataAgeThresholdInDays == null || timeline.UpdatedUtcTime < keepAfter)
 				{
 					await _documentDatabase.SaveAsync(Collection, timeline.TimelineKey, timeline with { OwnerUserId = null }, cancellationToken).ConfigureAwait(false);
 				}
-			}
-		}
-
-		public async Task DeleteReferencesToDeletedUsersAsync(int? keepReferencesByDataAgeThresholdInDays, CancellationToken cancellationToken)
-		{
-			var userIds = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
-			var ownerIds = (await GetTimelinesAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.OwnerUserId).OfType<int>().Distinct();
-			foreach (var ownerId in ownerIds.Where(a => !userIds.Contains(a)))
-			{
-				await ClearOwnerReferencesAsync(ownerId, keepReferencesByDataAgeThresholdInDays, cancellationToken).ConfigureAwait(false);
 			}
 		}
 	}

@@ -51,6 +51,15 @@ namespace Oblatix.ManicTime.Shared.Users
 		Task BatchRenameAsync(StringBuilder values, List<SqlParameter> parameters, CancellationToken cancellationToken);
 	}
 
+	public static class UserDatabaseExtensions
+	{
+		/// <summary>
+		/// The ids of the users that are stored and not marked deleted.
+		/// </summary>
+		public static async Task<HashSet<int>> GetUserIdsAsync(this IUserDatabase userDatabase, CancellationToken cancellationToken) =>
+			(await userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
+	}
+
 	/// <summary>
 	/// Users kept in the document store, one document a user, keyed by user id. Per-user
 	/// synchronization packages and screenshot settings are documents of their own, keyed by user id.
@@ -126,7 +135,7 @@ namespace Oblatix.ManicTime.Shared.Users
 
 		public async Task DeleteScreenshotSettingsForMissingUsersAsync(CancellationToken cancellationToken)
 		{
-			var userIds = (await GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId.ToString()).ToHashSet();
+			var userIds = (await this.GetUserIdsAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.ToString()).ToHashSet();
 			foreach (var settings in await _documentDatabase.GetMetadataAsync(ScreenshotSettings, DocumentQuery.All, cancellationToken).ToArrayAsync(cancellationToken).ConfigureAwait(false))
 			{
 				if (!userIds.Contains(settings.Id))

@@ -43,7 +43,7 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves
 
 		public async Task RemoveAllUnusedDataAsync(CancellationToken cancellationToken)
 		{
-			var userIds = await GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
+			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
 			await _documentDatabase.DeleteWhereAsync<AnnualLeave>(Collection, a => !userIds.Contains(a.UserId), a => a.Id, cancellationToken).ConfigureAwait(false);
 		}
 
@@ -52,11 +52,8 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves
 
 		public async Task DeleteBalancesOnDeletedUsersAsync(CancellationToken cancellationToken)
 		{
-			var userIds = await GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
+			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
 			await _documentDatabase.DeleteWhereAsync<AnnualLeaveBalance>(BalanceCollection, a => !userIds.Contains(a.UserId), a => a.Id, cancellationToken).ConfigureAwait(false);
 		}
-
-		private async Task<int[]> GetUserIdsAsync(CancellationToken cancellationToken) =>
-			(await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToArray();
 	}
 }

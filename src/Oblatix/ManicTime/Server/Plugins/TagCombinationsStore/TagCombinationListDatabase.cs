@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
@@ -27,24 +28,23 @@ namespace Oblatix.ManicTime.Server.Plugins.TagCombinationsStore
 		/// <summary>
 		/// The owner's lists stay, with no owner.
 		/// </summary>
-		public async Task ClearOwnerReferencesAsync(int ownerId, CancellationToken cancellationToken)
-		{
-			foreach (var list in (await _documentDatabase.GetAllAsync<TagCombinationList>(Collection, cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerId == ownerId))
-			{
-				await _documentDatabase.SaveAsync(Collection, list.Id, list with { OwnerId = null }, cancellationToken).ConfigureAwait(false);
-			}
-		}
+		public Task ClearOwnerReferencesAsync(int ownerId, CancellationToken cancellationToken) => ClearOwnersAsync(a => a == ownerId, cancellationToken);
 
 		public async Task DeleteReferencesToDeletedUsersAsync(CancellationToken cancellationToken)
 		{
-			var userIds = (await _userDatabase.GetAllUsersAsync(cancellationToken).ConfigureAwait(false)).Select(a => a.UserId).ToHashSet();
-			foreach (var list in (await _documentDatabase.GetAllAsync<TagCombinationList>(Collection, cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerId is int ownerId && !userIds.Contains(ownerId)))
-			{
-				await ClearOwnerReferencesAsync(list.OwnerId!.Value, cancellationToken).ConfigureAwait(false);
-			}
+			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
+			await ClearOwnersAsync(a => !userIds.Contains(a), cancellationToken).ConfigureAwait(false);
 		}
 
 		public Task DeleteAllForTenantAsync(CancellationToken cancellationToken) =>
 			_documentDatabase.DeleteWhereAsync<TagCombinationList>(Collection, a => a.Tenant == UserContext.Tenant, a => a.Id, cancellationToken);
+
+		private async Task ClearOwnersAsync(Func<int, bool> isCleared, CancellationToken cancellationToken)
+		{
+			foreach (var list in (await _documentDatabase.GetAllAsync<TagCombinationList>(Collection, cancellationToken).ConfigureAwait(false)).Where(a => a.OwnerId is int ownerId && isCleared(ownerId)))
+			{
+				await _documentDatabase.SaveAsync(Collection, list.Id, list with { OwnerId = null }, cancellationToken).ConfigureAwait(false);
+			}
+		}
 	}
 }
