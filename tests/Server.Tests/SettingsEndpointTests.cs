@@ -26,6 +26,8 @@ public class SettingsEndpointTests
 
 		(await admin.PostAsync("ui-api/screenshotsSettings?screenshotsEnabled=false", null)).EnsureSuccessStatusCode();
 		Assert.Equal(new JObject { ["enabled"] = false, ["dir"] = null, ["keepDays"] = 9 }, JObject.Parse(await admin.GetStringAsync("ui-api/screenshotsSettings")));
+		var file = (JObject)JObject.Parse(File.ReadAllText(server.Arguments.SettingsPath))["screenshots"]!;
+		Assert.Equal(["enabled", "dir", "providerName", "keepDays", "deleteOlder"], file.Properties().Select(a => a.Name));
 
 		Assert.Equal(HttpStatusCode.Forbidden, (await server.Client("user").GetAsync("ui-api/screenshotsSettings")).StatusCode);
 	}

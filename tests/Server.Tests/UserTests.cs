@@ -8,6 +8,7 @@ using Oblatix.ManicTime.Server.Security.ServerRoles;
 using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.DocumentDb;
+using Oblatix.ManicTime.Shared.Screenshots.Settings;
 using Oblatix.ManicTime.Shared.Teams;
 using Oblatix.ManicTime.Shared.Timelines;
 using Oblatix.ManicTime.Shared.Users;
@@ -165,7 +166,12 @@ public sealed class UserTests : IDisposable
 		await _documents.SaveAsync(TagCombinationListDatabase.Collection, "t1", new TagCombinationList("t1", ann.UserId, "", ["a"]), default);
 		await _documents.SaveAsync(AnnualLeaveDatabase.Collection, "l1", new AnnualLeave("l1", ann.UserId, DocumentType.AnnualLeave, null), default);
 		await _documents.SaveAsync(TimelineService.Collection, "tl", new Timeline("tl", ann.UserId, new TimelineSchema(new TimelineType("Tags")), null, DateTime.UtcNow), default);
-		var screenshots = Directory.CreateDirectory(Path.Combine(_server.Dir, "Data", "Screenshots", ann.UserId.ToString())).FullName;
+		using (var updater = await _server.Settings.GetUpdaterForGlobalScopeAsync())
+		{
+			updater.SetScreenshotsSettings(new ScreenshotsSettings(true, Path.Combine(_server.Dir, "shots"), null, 14, true));
+			await updater.CommitAsync();
+		}
+		var screenshots = Directory.CreateDirectory(Path.Combine(_server.Dir, "shots", ann.UserId.ToString())).FullName;
 
 		await _users.DeleteAsync(ann.UserId, default);
 

@@ -100,6 +100,14 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 
 		private class Updater(GlobalAppSettings settings, JObject root, JObject values) : IGlobalAppSettingsUpdater
 		{
+			/// <summary>
+			/// Objects are written under the camelCase names that the dotted keys use.
+			/// </summary>
+			private static readonly JsonSerializer Serializer = JsonSerializer.Create(new JsonSerializerSettings
+			{
+				ContractResolver = new Newtonsoft.Json.Serialization.DefaultContractResolver { NamingStrategy = new Newtonsoft.Json.Serialization.CamelCaseNamingStrategy() },
+			});
+
 			private bool _disposed;
 
 			public IEnumerable<string> GetAllRootKeys() => values.Properties().Select(a => a.Name).ToArray();
@@ -116,7 +124,7 @@ namespace Oblatix.ManicTime.Shared.AppSettings
 				{
 					parent = parent[names[i]] as JObject ?? (JObject)(parent[names[i]] = new JObject());
 				}
-				parent[names[^1]] = value == null ? JValue.CreateNull() : JToken.FromObject(value);
+				parent[names[^1]] = value == null ? JValue.CreateNull() : JToken.FromObject(value, Serializer);
 			}
 
 			public Task CommitAsync(CancellationToken cancellationToken = default)
