@@ -150,9 +150,9 @@ internal class DocumentVersionHasher
         using (var hmac = new HMACSHA256(Encoding.UTF8.GetBytes(dataSecret)))
         {
             var hash = hmac.ComputeHash(data);
-            // The result is Base64 of the data (8 characters for 4 bytes), then the separator,
-            // then Base64 of the 32-byte hash (44 characters).
-            return Convert.ToBase64String(data) + "<separator>" + Convert.ToBase64String(hash);
+            // The result is Base64 of the data (8 characters for 4 bytes), then the separator ':',
+            // which Base64 never holds, then Base64 of the 32-byte hash (44 characters).
+            return Convert.ToBase64String(data) + ":" + Convert.ToBase64String(hash);
         }
     }
 }

@@ -1,5 +1,6 @@
 using System.Net;
 using System.Net.Http.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
 using Oblatix.ManicTime.Server.ProductivityAndCategories.AutomaticCategoryAssignment.WebCat.ApiKeyProvider;
@@ -64,7 +65,7 @@ public class LicenseTests
 		var key = await provider.GetApiKeyAsync();
 
 		var today = BitConverter.GetBytes(DateOnly.FromDateTime(DateTime.UtcNow).DayNumber);
-		Assert.StartsWith(Convert.ToBase64String(today) + "<separator>", key);
+		Assert.Matches("^" + Regex.Escape(Convert.ToBase64String(today)) + ":[A-Za-z0-9+/]{43}=$", key);
 		Assert.Equal(key, await provider.GetApiKeyAsync());
 	}
 
