@@ -27,7 +27,9 @@ namespace Oblatix.ManicTime.Server.Database
 		public static async Task<List<T>?> ReadAllAsync<T>(string connectionString, string sql, (string Name, object? Value)[] parameters, Func<SqlDataReader, T> read)
 		{
 			await using var connection = await DatabaseExtensions.CreateOpenDatabaseConnectionAsync(connectionString).ConfigureAwait(false);
-			return await ReadAllAsync(connection, sql, parameters, read).ConfigureAwait(false);
+			var rows = await ReadAllAsync(connection, sql, parameters, read).ConfigureAwait(false);
+			// An empty optional list is absent: no exclusive operations means no restriction.
+			return rows.Count == 0 && sql == CommandStringHelper.Users.SelectExclusiveOperationsTextOpt ? null : rows;
 		}
 
 		public static async Task ExecuteNonQueryAsync(string connectionString, string sql, IEnumerable<SqlParameter> parameters, CancellationToken cancellationToken)
