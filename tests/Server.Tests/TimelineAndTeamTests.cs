@@ -101,7 +101,7 @@ public sealed class TimelineAndTeamTests : IDisposable
 			await teams.SaveAsync(new Team(2, "Office", [new TeamMember(ann.UserId, null)]), default);
 
 			var users = _services.GetRequiredService<IUserDatabase>();
-			for (var i = 0; i < 50 && (await users.TryGetAsync(ann.UserId, default))!.PrimaryTeamId == null; i++)
+			for (var i = 0; i < 50 && ((await users.TryGetAsync(ann.UserId, default))!.PrimaryTeamId == null || (await users.TryGetAsync(bob.UserId, default))!.PrimaryTeamId != null); i++)
 			{
 				await Task.Delay(100);
 			}
