@@ -28,13 +28,14 @@ internal static class AlphabetDecoder
         {
             return null!;
         }
-        // The result has one byte per input character, so an empty string gives an empty array.
-        byte[] bytes = new byte[value.Length];
-        // Only even indices are read and written, so odd positions in the result stay zero and odd
-        // input characters are never checked.
-        for (int i = 0; i < bytes.Length; i = i + 2)
+        // The result has one byte per pair of input characters, so an empty string gives an empty
+        // array.
+        byte[] bytes = new byte[value.Length / 2];
+        // Each byte takes its high nibble from the first character of its pair and its low nibble
+        // from the second.
+        for (int i = 0; i < bytes.Length; i++)
         {
-            bytes[i] = ConvertHexChar(value[i]);
+            bytes[i] = (byte)(ConvertHexChar(value[2 * i]) << 4 | ConvertHexChar(value[2 * i + 1]));
         }
         return bytes;
     }

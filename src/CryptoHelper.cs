@@ -245,6 +245,9 @@ internal static class CryptoHelper
 		string base32Chars = StringTable.ywn(30168);
 		byte[] buf = new byte[str.Length * 5 / 8];
 
+		if (str.Length < 2)
+			return buf;
+
 		if (str.Length < 3)
 		{
 			buf[0] = (byte)(base32Chars.IndexOf(str[0]) | base32Chars.IndexOf(str[1]) << 5);

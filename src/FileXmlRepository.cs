@@ -69,8 +69,8 @@ internal class FileXmlRepository : IXmlRepository
 	{
 		XElement? key = null;
 
-		// Any read, decrypt or parse failure deletes the file, so an unreadable key is logged once
-		// and then no longer exists on disk.
+		// A decrypt or parse failure deletes the file, so an unreadable key is logged once and then
+		// no longer exists on disk; a file that can't be accessed now is only skipped.
 		try
 		{
 			key = XmlAesCrypto.Decrypt(File.ReadAllBytes(filePath));
@@ -80,7 +80,10 @@ internal class FileXmlRepository : IXmlRepository
 			_logger.LogError(e, @"Failed to read data-protection key from file {filePath}", filePath);
 
 			key = null;
-			File.Delete(filePath);
+			if (e is not (IOException or UnauthorizedAccessException))
+			{
+				File.Delete(filePath);
+			}
 		}
 
 		return key;

@@ -48,6 +48,12 @@ public class CipherTests
 	}
 
 	[Fact]
+	public void HexTextDecodesEachDigitPairToOneByte()
+	{
+		Assert.Equal(new byte[] { 0x0A, 0xFF, 0x3C }, AlphabetDecoder.DecodeToBytes("0aFF3c"));
+	}
+
+	[Fact]
 	public void CiphersRefuseToWorkBeforeKeysAreSet()
 	{
 		var tripleDesKey = typeof(TripleDesCipher).GetField("_getKey", BindingFlags.NonPublic | BindingFlags.Static)!;

@@ -59,7 +59,7 @@ public class ShellTests
 	}
 
 	[Fact]
-	public void KeyRepositoryDropsUnreadableFilesAndRefusesBadNames()
+	public void KeyRepositoryDropsUnreadableFilesSkipsLockedOnesAndRefusesBadNames()
 	{
 		using var server = new TestServer();
 		var repository = server.CreateContainer().GetRequiredService<FileXmlRepository>();
@@ -69,6 +69,12 @@ public class ShellTests
 
 		Assert.Equal("one", Assert.Single(repository.GetAllElements()).Value);
 		Assert.False(File.Exists(badFile));
+		repository.StoreElement(new XElement("key", "two"), "key-2");
+		using (File.Open(Path.Combine(server.Dir, "Data", "data-protection-keys", "key-2.dat"), FileMode.Open, FileAccess.Read, FileShare.None))
+		{
+			Assert.Equal("one", Assert.Single(repository.GetAllElements()).Value);
+		}
+		Assert.Equal(2, repository.GetAllElements().Count);
 		Assert.Throws<InvalidOperationException>(() => repository.StoreElement(new XElement("key"), "../key"));
 	}
 
