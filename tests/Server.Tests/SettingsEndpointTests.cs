@@ -69,6 +69,8 @@ public class SettingsEndpointTests
 		Assert.Equal(server.Url, file["server"]!["url"]);
 		Assert.Equal("forbid", file["_override"]);
 		Assert.Equal(HttpStatusCode.Forbidden, (await server.Client("user").GetAsync("ui-api/setup")).StatusCode);
+		Assert.Equal(HttpStatusCode.Forbidden, (await server.Client("user").GetAsync("ui-api/setup/checkUser?clientUsername=ann")).StatusCode);
+		Assert.Equal(HttpStatusCode.Forbidden, (await server.Client("user").PostAsync("ui-api/setup", null)).StatusCode);
 	}
 
 	[Fact]

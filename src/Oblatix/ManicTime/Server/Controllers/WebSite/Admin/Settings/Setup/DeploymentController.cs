@@ -54,6 +54,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		[Route("checkUser")]
 		public async Task<object> CheckUser(string clientUsername, string? clientPassword, bool updateClientPassword, CancellationToken cancellationToken)
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 			try
 			{
 				if (string.IsNullOrEmpty(clientUsername))
@@ -97,6 +98,7 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 		[Route("")]
 		public object Post(CancellationToken cancellationToken)
 		{
+			_authorizationTokenAccessor.Token.AssertAuthorized(Operation.CreateSetup);
 			Response.ContentType = MediaTypes.ApplicationJson;
 			Response.Headers.Append("Content-Disposition", "attachment; filename=ManicTimeTrackerSettings.json");
 			DeploymentFileDto dto = _globalAppSettings.GetSnapshot().GetDeploymentContent() ?? new();
