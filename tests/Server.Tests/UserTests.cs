@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Roles;
 using Oblatix.ManicTime.Server.LeaveOfAbsence;
 using Oblatix.ManicTime.Server.LeaveOfAbsence.AllowedLeaves;
+using Oblatix.ManicTime.Server.LeaveOfAbsence.CompensationLeaves.Storage;
 using Oblatix.ManicTime.Server.Notifications;
 using Oblatix.ManicTime.Server.Plugins.TagCombinationsStore;
 using Oblatix.ManicTime.Server.Security.ServerRoles;
@@ -165,6 +166,8 @@ public sealed class UserTests : IDisposable
 		await _documents.SaveAsync(NotificationService.Collection, "n2", new Notification("n2", bob.UserId, "hi"), default);
 		await _documents.SaveAsync(TagCombinationListDatabase.Collection, "t1", new TagCombinationList("t1", ann.UserId, "", ["a"]), default);
 		await _documents.SaveAsync(AnnualLeaveDatabase.Collection, "l1", new AnnualLeave("l1", ann.UserId, DocumentType.AnnualLeave, null), default);
+		await _documents.SaveAsync(LeaveService.Collection, "q1", new LeaveRequest("q1", ann.UserId, DateTime.UtcNow), default);
+		await _documents.SaveAsync(LeaveService.Collection, "q2", new LeaveRequest("q2", bob.UserId, DateTime.UtcNow), default);
 		await _documents.SaveAsync(TimelineService.Collection, "tl", new Timeline("tl", ann.UserId, new TimelineSchema(new TimelineType("Tags")), null, DateTime.UtcNow), default);
 		using (var updater = await _server.Settings.GetUpdaterForGlobalScopeAsync())
 		{
@@ -178,6 +181,7 @@ public sealed class UserTests : IDisposable
 		Assert.Equal("n2", Assert.Single(await _documents.GetAllAsync<Notification>(NotificationService.Collection, default)).Id);
 		Assert.Null(Assert.Single(await _documents.GetAllAsync<TagCombinationList>(TagCombinationListDatabase.Collection, default)).OwnerId);
 		Assert.Empty(await _documents.GetAllAsync<AnnualLeave>(AnnualLeaveDatabase.Collection, default));
+		Assert.Equal("q2", Assert.Single(await _documents.GetAllAsync<LeaveRequest>(LeaveService.Collection, default)).Id);
 		Assert.Null((await _services.GetRequiredService<ITimelineService>().GetTimelineAsync("tl", default))!.OwnerUserId);
 		Assert.False(Directory.Exists(screenshots));
 		Assert.Equal("bob", Assert.Single(await _services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(default)).Username);
@@ -190,6 +194,8 @@ public sealed class UserTests : IDisposable
 		await _services.GetRequiredService<TeamDatabase>().SaveAsync(new Team(1, "One", [new TeamMember(ann.UserId, null), new TeamMember(99, null)]), default);
 		await _documents.SaveAsync(ServerRoleDatabase.Collection, "r", new RoleModel { RoleId = "r", Users = [ann.UserId.ToString(), "99"] }, default);
 		await _documents.SaveAsync(LeaveService.Collection, "q", new LeaveRequest("q", ann.UserId, DateTime.UtcNow), default);
+		await _documents.SaveAsync(AnnualLeaveDatabase.Collection, "kept", new AnnualLeave("kept", 99, DocumentType.Replacement, null), default);
+		await _documents.SaveAsync(AnnualLeaveDatabase.Collection, "gone", new AnnualLeave("gone", 99, DocumentType.Replacement, new([new(CompensationLeaveItemType.TimeInLieu, ann.UserId)])), default);
 		using (var updater = await _server.Settings.GetUpdaterAsync(SettingsScopes.User(ann.UserId), null, default))
 		{
 			updater.Set("dashboard.layout", "wide");
@@ -201,6 +207,7 @@ public sealed class UserTests : IDisposable
 		Assert.Equal([99], (await _services.GetRequiredService<TeamDatabase>().GetAsync(1, default))!.Members.Select(a => a.UserId));
 		Assert.Equal(["99"], Assert.Single(await _documents.GetAllAsync<RoleModel>(ServerRoleDatabase.Collection, default)).Users);
 		Assert.Empty(await _documents.GetAllAsync<LeaveRequest>(LeaveService.Collection, default));
+		Assert.Equal("kept", Assert.Single(await _documents.GetAllAsync<AnnualLeave>(AnnualLeaveDatabase.Collection, default)).Id);
 		Assert.Null(_server.Settings.GetSnapshot(SettingsScopes.User(ann.UserId)).Get<string>("dashboard.layout"));
 		Assert.Empty(await _services.GetRequiredService<IUserDatabase>().GetAllUsersAsync(default));
 	}

@@ -37,15 +37,19 @@ namespace Oblatix.ManicTime.Server.LeaveOfAbsence
 		public Task DeleteAllForUserAsync(int userId, CancellationToken cancellationToken) => _documentDatabase.DeleteWhereAsync<LeaveRequest>(Collection, a => a.UserId == userId, a => a.Id, cancellationToken);
 
 		/// <summary>
+		/// Removes the user's requests, as the filter allows.
+		/// </summary>
+		public Task RemoveWithAllRequestsAsync(int userId, RemovedUserReferenceFilter filter, CancellationToken cancellationToken) =>
+			_documentDatabase.DeleteWhereAsync<LeaveRequest>(Collection, a => a.UserId == userId && filter.Applies(a.Date), a => a.Id, cancellationToken);
+
+		/// <summary>
 		/// Removes the requests of users that are deleted or gone, as the filter allows.
 		/// </summary>
-		public async Task RemoveWithAllRequestsAsync(RemovedUserReferenceFilter filter, CancellationToken cancellationToken)
+		public async Task RemoveAllDeletedUsersAsync(RemovedUserReferenceFilter filter, CancellationToken cancellationToken)
 		{
 			var userIds = await _userDatabase.GetUserIdsAsync(cancellationToken).ConfigureAwait(false);
 			await _documentDatabase.DeleteWhereAsync<LeaveRequest>(Collection, a => !userIds.Contains(a.UserId) && filter.Applies(a.Date), a => a.Id, cancellationToken).ConfigureAwait(false);
 		}
-
-		public Task RemoveAllDeletedUsersAsync(RemovedUserReferenceFilter filter, CancellationToken cancellationToken) => RemoveWithAllRequestsAsync(filter, cancellationToken);
 	}
 
 	public record LeaveType(string Id, string Name, string Tenant);

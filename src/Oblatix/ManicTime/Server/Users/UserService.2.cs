@@ -45,12 +45,13 @@ public partial class UserService : IUserService
             throw new InvalidOperationException(
                 $"Attribute Not Set {AttributeHelper.AttributeNameActiveDirectoryDomain}");
         using var principalContext = new PrincipalContext(ContextType.Domain, domain);
-        // A user the directory does not find causes a NullReferenceException on the next line.
+        // A user the directory does not find is skipped and left unchanged.
         var u = UserPrincipal.FindByIdentity(principalContext, user.Username);
+        if (u == null) return;
 
         // LastLogon and AccountLockoutTime are shifted by the server's current UTC offset before
         // storing. For example, at UTC+2, 7200 seconds are subtracted.
-        var dateLogonEnded = u!.LastLogon.HasValue
+        var dateLogonEnded = u.LastLogon.HasValue
             ? u.LastLogon.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
             : (DateTime?)null;
         var negativeDateLogonEnded = u.AccountLockoutTime.HasValue

@@ -30,10 +30,10 @@ public partial class UserService : IUserService
             await _leaveService.DeleteAllForUserAsync(user.UserId, cancellationToken);
             await _notificationService.DeleteAllForUser(user.UserId, cancellationToken);
 
-            // Only compensation leaves with a time-in-lieu item created for this user are matched
-            // this way; a document without compensation data counts as no match.
+            // Only replacement and compensation leaves with a time-in-lieu item created for this
+            // user are matched this way; a document without compensation data counts as no match.
             var annualLeaves = (await _annualLeaveDatabase.GetAllAsync(cancellationToken).ConfigureAwait(false))
-                .Where(x => x.DocumentType == DocumentType.Replacement || x.DocumentType == DocumentType.CompensationLeave && 
+                .Where(x => (x.DocumentType == DocumentType.Replacement || x.DocumentType == DocumentType.CompensationLeave) && 
                                                                               
                             (x.CompensationLeaveData?.Items.Any(y => y.Type == CompensationLeaveItemType.TimeInLieu && y.CreatedForUser == user.UserId) ?? false))
                 .ToArray();

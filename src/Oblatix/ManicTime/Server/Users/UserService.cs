@@ -102,9 +102,10 @@ namespace Oblatix.ManicTime.Server.Users
         {
             using (var userContextScope = _userContextScopeFactory.CreateElevated())
             {
-                // The filter is built from the license's maximum data age, so leave data is
-                // removed according to that age limit.
+                // The filter is built from the license's maximum data age, so the user's leave
+                // data is removed according to that age limit.
                 await _leaveService.RemoveWithAllRequestsAsync(
+                    userId,
                     new RemovedUserReferenceFilter(
                         _licenseReader.BuildLicense().GetMaxDataAge(_timeProvider)),
                     cancellationToken);
