@@ -20,12 +20,12 @@ namespace Oblatix.ManicTime.Server
 	    }
 		public async Task<string> CreateTimelineErrorMessageAsync(Exception ex, string timelineKey, CancellationToken cancellationToken)
 		{
-            var timelineDisplayNameData = await CreateTimelineAsync(timelineKey, cancellationToken).ConfigureAwait(false);
+            var timelineDisplayNameData = await GetTimelineDisplayNameDataAsync(timelineKey, cancellationToken).ConfigureAwait(false);
 			return timelineDisplayNameData == null ? 
                 $"Error on timeline {timelineKey}. {ex}" : 
 			    $"Error on timeline {timelineDisplayNameData.Item1}, {timelineDisplayNameData.Item2}, {timelineDisplayNameData.Item3}, {timelineDisplayNameData.Item4}. {ex}";
 		}
-		private async Task<Tuple<string, string, string, string>> CreateTimelineAsync(string timelineKey, CancellationToken cancellationToken)
+		private async Task<Tuple<string, string, string, string>> GetTimelineDisplayNameDataAsync(string timelineKey, CancellationToken cancellationToken)
 		{
 			try
 			{
@@ -35,8 +35,8 @@ namespace Oblatix.ManicTime.Server
 			        return null;
 			    }
                 var users = await _userDatabase.GetUsersAsync(cancellationToken, timeline.OwnerUserId).ConfigureAwait(false);
-			    var ownerUsers = users.SingleOrDefault();
-				return Tuple.Create(timelineKey, (ownerUsers == null ? "" : ownerUsers.DisplayName), timeline.GetDeviceDisplayName(null), timeline.Schema.Type.Name);
+			    var ownerUser = users.SingleOrDefault();
+				return Tuple.Create(timelineKey, (ownerUser == null ? "" : ownerUser.DisplayName), timeline.GetDeviceDisplayName(null), timeline.Schema.Type.Name);
 			}
 			catch(Exception ex)
 			{

@@ -7,7 +7,6 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 
-using Oblatix.ManicTime.Server.Users;
 using Oblatix.ManicTime.Shared.AppSettings;
 using Oblatix.ManicTime.Shared.Profiling;
 using Oblatix.ManicTime.Shared.Users;
@@ -40,9 +39,9 @@ namespace Oblatix.ManicTime.Server.Users
 				var i = 0;
 				foreach (var user in users.Where(user => user != activeUser))
 				{
-					var newOldUsername = $"{user.Username}_old{(i == 0 ? "" : i.ToString())}";
-					await _userDatabase.SaveAsync(user.Update(newOldUsername, user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
-					ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {newOldUsername}.");
+					var renamedUsername = $"{user.Username}_old{(i == 0 ? "" : i.ToString())}";
+					await _userDatabase.SaveAsync(user.Update(renamedUsername, user.DisplayName, user.UserKey), cancellationToken).ConfigureAwait(false);
+					ApplicationLog.WriteInfo($"User with id {user.UserId} renamed from {user.Username} to {renamedUsername}.");
 					i = i + 1;
 				}
 			}
@@ -68,9 +67,7 @@ namespace Oblatix.ManicTime.Server.Users
 			var token = TripleDesCipher.Encrypt(manicTimeUser.Token);
 			var cookieSecret = TripleDesCipher.Encrypt(manicTimeUser.CookieSecret);
 			var newUser = user.ResetPassword(hashedPassword, token, cookieSecret);
-			var saved = await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
-
-			return saved;
+			return await _userDatabase.SaveAsync(newUser, cancellationToken).ConfigureAwait(false);
 		}
 
 		private static bool SecretsEqual(string? expected, string? actual)

@@ -26,7 +26,7 @@ public partial class UserService : IUserService
 
     public async Task<ServerUser> ForgetPasswordAsync(ManicTimeUser manicTimeUser, CancellationToken cancellationToken)
     {
-        using var __ = Profiler.Task("UserService.ForgetPasswordAsync");
+        using var _ = Profiler.Task("UserService.ForgetPasswordAsync");
         if (string.IsNullOrEmpty(manicTimeUser.PasswordResetSecret) || manicTimeUser.PasswordResetDate == null)
         {
             throw new ArgumentException("ForgetPassword arguments are missing.");

@@ -46,21 +46,21 @@ public partial class UserService : IUserService
                 $"Attribute Not Set {AttributeHelper.AttributeNameActiveDirectoryDomain}");
         using var principalContext = new PrincipalContext(ContextType.Domain, domain);
         // A user the directory does not find is skipped and left unchanged.
-        var u = UserPrincipal.FindByIdentity(principalContext, user.Username);
-        if (u == null) return;
+        var userPrincipal = UserPrincipal.FindByIdentity(principalContext, user.Username);
+        if (userPrincipal == null) return;
 
         // LastLogon and AccountLockoutTime are shifted by the server's current UTC offset before
         // storing. For example, at UTC+2, 7200 seconds are subtracted.
-        var dateLogonEnded = u.LastLogon.HasValue
-            ? u.LastLogon.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
+        var lastLogon = userPrincipal.LastLogon.HasValue
+            ? userPrincipal.LastLogon.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
             : (DateTime?)null;
-        var negativeDateLogonEnded = u.AccountLockoutTime.HasValue
-            ? u.AccountLockoutTime.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
+        var lockoutTime = userPrincipal.AccountLockoutTime.HasValue
+            ? userPrincipal.AccountLockoutTime.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
             : (DateTime?)null;
         // A last logon counts only when it is later than any lockout time. The same test decides
         // the DateLastSeen value below.
-        if (dateLogonEnded.HasValue &&
-            (!negativeDateLogonEnded.HasValue || dateLogonEnded > negativeDateLogonEnded))
+        if (lastLogon.HasValue &&
+            (!lockoutTime.HasValue || lastLogon > lockoutTime))
             _logger.LogInformation(LoggingMessages.Debug.UserLoggedOn(command, [], user));
 
         command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
@@ -74,22 +74,22 @@ public partial class UserService : IUserService
             .ColumnRef(nameof(user.DisplayName)).ParameterName,
             displayNameOverride
                 ? DBNull.Value
-                : u.DisplayName as object ?? DBNull.Value);
+                : userPrincipal.DisplayName as object ?? DBNull.Value);
         // The e-mail parameter is always sent as DBNull here.
         command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
             .ColumnRef("Email").ParameterName, DBNull.Value);
         command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
             .ColumnRef("DateLastSeen").ParameterName,
-            dateLogonEnded.HasValue && (!negativeDateLogonEnded.HasValue ||
-                                         dateLogonEnded > negativeDateLogonEnded)
-                ? dateLogonEnded
+            lastLogon.HasValue && (!lockoutTime.HasValue ||
+                                   lastLogon > lockoutTime)
+                ? lastLogon
                 : DBNull.Value);
         // The account expiry gets the same offset shift and becomes EndOfContract. With no expiry,
         // DBNull is sent.
         command.Parameters.AddWithValue("@" + SqlServerDatabaseContract.Ref(SqlServerDatabaseContract.Users)
             .ColumnRef("EndOfContract").ParameterName,
-            u.AccountExpirationDate.HasValue
-                ? u.AccountExpirationDate.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
+            userPrincipal.AccountExpirationDate.HasValue
+                ? userPrincipal.AccountExpirationDate.Value.AddSeconds(-DateTimeOffset.Now.Offset.TotalSeconds)
                 : DBNull.Value);
         command.Parameters.AddWithValue("@UserId", user.UserId);
 
@@ -179,12 +179,12 @@ public partial class UserService : IUserService
             // Deleted users are left out and the rest are grouped by username. Where several users
             // share a username, only the first one (x[0]) gets report-usage rights from the
             // directory group, while the database pass works by UserId.
-            var usersBy = users.Where(x => !x.Deleted).GroupBy(x => x.Username)
+            var usersByUsername = users.Where(x => !x.Deleted).GroupBy(x => x.Username)
                 .ToFrozenDictionary(x => x.Key, x => x.ToArray());
             var settings = await AttributeHelper.Settings;
             // The domain is needed only when a Windows user is present, so a missing domain
             // setting throws only in that case.
-            if (usersBy.Values.Any(x => x[0].UserType == "Windows"))
+            if (usersByUsername.Values.Any(x => x[0].UserType == "Windows"))
             {
                 if (!settings.TryGetValue(AttributeHelper.AttributeNameActiveDirectoryDomain, out var domain))
                     throw new InvalidOperationException(
@@ -197,8 +197,8 @@ public partial class UserService : IUserService
                     var membersGroupProgramReport = new List<UserPrincipal>();
                     // GetMembers(true) expands nested groups, so users who are in the report group
                     // only through another group still get ReportUsage.
-                    var findRecursiveMembers = groupProgramReport.GetMembers(true);
-                    foreach (var member in findRecursiveMembers)
+                    var recursiveMembers = groupProgramReport.GetMembers(true);
+                    foreach (var member in recursiveMembers)
                         if (member is UserPrincipal principal)
                             membersGroupProgramReport.Add(principal);
                     foreach (var principal in membersGroupProgramReport)
@@ -208,7 +208,7 @@ public partial class UserService : IUserService
                         if (principal.Sid is null) continue;
 
                         var sid = principal.Sid.ToString();
-                        var user = usersBy.Values
+                        var user = usersByUsername.Values
                             .Select(x => x[0])
                             .FirstOrDefault(x => x.UserType == "Windows" &&
                                                  string.Equals(x.Username, sid, StringComparison.OrdinalIgnoreCase));
@@ -223,9 +223,9 @@ public partial class UserService : IUserService
             // Looks up operations 1000 usernames at a time, so the generated where-list and its
             // parameter set never exceed 1000 entries per query. For example, 2500 distinct
             // usernames take three queries, with i = 0, 1000 and 2000.
-            while (i < usersBy.Count)
+            while (i < usersByUsername.Count)
             {
-                var usernames = usersBy.Keys.Skip(i).Take(1000);
+                var usernames = usersByUsername.Keys.Skip(i).Take(1000);
                 var whereText = CommandStringHelper.Users.OperationsByUsernamesWhereText(usernames);
                 var operations = await SqlCommandHelper.ReadAllAsync(
                     CommandStringHelper.ConnectionString,
@@ -259,12 +259,12 @@ public partial class UserService : IUserService
         CancellationToken cancellationToken = default)
     {
         // A deleted user is never allowed any operation, and false is returned.
-        var usersBy = user.Deleted ? null : user;
-        if (usersBy is not null)
+        var activeUser = user.Deleted ? null : user;
+        if (activeUser is not null)
         {
             // Only ReportUsage for a Windows user is checked against the directory group.
             // Membership grants the operation at once, before any database check runs.
-            if (usersBy.UserType == "Windows" && serverUserOperation == ServerUserOperation.ReportUsage)
+            if (activeUser.UserType == "Windows" && serverUserOperation == ServerUserOperation.ReportUsage)
             {
                 var settings = await AttributeHelper.Settings;
                 if (!settings.TryGetValue(AttributeHelper.AttributeNameActiveDirectoryDomain, out var domain))
@@ -273,7 +273,7 @@ public partial class UserService : IUserService
                 using var principalContext = new PrincipalContext(ContextType.Domain, domain);
                 // The stored Username is looked up as a SID. A user the directory does not find
                 // falls through to the database check.
-                var principal = UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, usersBy.Username);
+                var principal = UserPrincipal.FindByIdentity(principalContext, IdentityType.Sid, activeUser.Username);
                 if (principal != null)
                 {
                     var groupProgramReport = GroupPrincipal.FindByIdentity(principalContext,
@@ -281,8 +281,8 @@ public partial class UserService : IUserService
                     if (groupProgramReport is not null)
                     {
                         var membersGroupProgramReport = new List<UserPrincipal>();
-                        var findRecursiveMembers = groupProgramReport.GetMembers(true);
-                        foreach (var member in findRecursiveMembers)
+                        var recursiveMembers = groupProgramReport.GetMembers(true);
+                        foreach (var member in recursiveMembers)
                             if (member is UserPrincipal principalMember)
                                 membersGroupProgramReport.Add(principalMember);
                         var sid = principal.Sid.ToString();
@@ -304,7 +304,7 @@ public partial class UserService : IUserService
             var operations = await SqlCommandHelper.ReadAllAsync(
                 CommandStringHelper.ConnectionString,
                 CommandStringHelper.Users.OperationsByUsernames("Username = @Username"),
-                [("@Username", usersBy.Username)],
+                [("@Username", activeUser.Username)],
                 reader => (UserId: reader.Read<int>("UserId"), Operation: reader.Read("Text")!)
             );
             // Uses the same rule as GetAllowedOperationsAsync: the exclusive list is absent,

@@ -263,7 +263,7 @@ namespace Oblatix.ManicTime.Server.Users
                         // 1000 users holds at least 14,000 parameters.
                         if (valuesIndex >= batchRenameSize)
                         {
-                            await batchRenameAsync(values, parameters, cancellationToken);
+                            await _userDatabase.BatchRenameAsync(values, parameters, cancellationToken);
 
                             values = new StringBuilder();
                             parameters.Clear();
@@ -403,12 +403,7 @@ namespace Oblatix.ManicTime.Server.Users
                     // This flushes the rows that are left after the last full batch. A group that
                     // added no rows sends nothing.
                     if (values.Length > 0)
-                        await batchRenameAsync(values, parameters, cancellationToken);
-
-                    async Task batchRenameAsync(StringBuilder batchValues, List<Microsoft.Data.SqlClient.SqlParameter> batchParameters, CancellationToken batchCancellationToken)
-                    {
-                        await _userDatabase.BatchRenameAsync(batchValues, batchParameters, batchCancellationToken);
-                    }
+                        await _userDatabase.BatchRenameAsync(values, parameters, cancellationToken);
                 }
             }
         }

@@ -72,8 +72,8 @@ namespace Oblatix.ManicTime.Server.Controllers.WebSite.Admin.Settings.Setup
 					}
 					if (updateClientPassword)
 					{
-						var x = _globalAppSettings.GetSnapshot().GetDeploymentContent();
-						clientPassword = x?.Server?.Password;
+						var deploymentContent = _globalAppSettings.GetSnapshot().GetDeploymentContent();
+						clientPassword = deploymentContent?.Server?.Password;
 					}
 					return CheckWindowsUser(usernameParts[0], usernameParts[1], clientPassword!) ? ClientValidStatus.Valid : ClientValidStatus.Invalid;
 				}
